@@ -70,7 +70,7 @@ public static class FaturaOzetiSayfasi
         if (hazirSayisi > 0)
             govde.Children.Add(Ui.Yatay(10, Ui.Uyari($"e-İrsaliyesi hazırlanıp henüz gönderilmemiş {hazirSayisi} teslimat var.",
                 "uyari"), Ui.Buton("Takip listesini aç", "hayalet", "liste",
-                () => Gezgin.Liste("teslimat", new { durum = "hazir" }))));
+                () => Gezgin.Liste("teslimat", new { e_irsaliye_durumu = "hazir" }))));
 
         // The early return also skips adding the mark-as-invoiced button, so it only appears when
         // there is something to mark.

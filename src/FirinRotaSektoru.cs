@@ -214,9 +214,9 @@ namespace FirinRota
             d.SatirRengi("tahsilat", (k, app) => Cevir.Bos(k["iptal"]) ? null : "gri");
 
             // ------------------------------ Panolar ------------------------------
-            d.PanoOzel(5, FrArayuz.PanoSeferler);
-            d.PanoOzel(6, FrArayuz.PanoAtolye);
-            d.PanoOzel(7, FrArayuz.PanoIade);
+            d.PanoOzel(5, app => FrArayuz.PanoSeferler(app));
+            d.PanoOzel(6, app => FrArayuz.PanoAtolye(app));
+            d.PanoOzel(7, app => FrArayuz.PanoIade(app));
 
             // ------------------------------ Raporlar ------------------------------
             d.Rapor("iade-analizi", FrRaporlar.Iade);

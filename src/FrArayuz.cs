@@ -185,7 +185,7 @@ public static class FrArayuz
         var lid = l.Id;
         var tablo = Ui.Tablo(["Tarih", "Plan", "Ürün", "Parti", "Miktar:sag"], rows,
             bos: "Bu lot henüz üretimde kullanılmadı.", altSatir: true);
-        var geriCagir = Ui.Buton("Geri çağırma raporu", "hayalet", "ara", () => Gezgin.Rapor("izlenebilirlik", new { lot_id = lid }));
+        var geriCagir = Ui.Buton("Geri çağırma raporu", "hayalet", "ara", () => Gezgin.Rapor("izlenebilirlik", new { lot = lid }));
         return Ui.Bolum("Üretimde kullanım", Ui.Dikey(10, geriCagir, tablo));
     }
 
@@ -299,7 +299,7 @@ public static class FrArayuz
         if (s.Tam("onay_gerekli") == 1 && s.Metin("durum") != "onaylandi")
             icerik.Children.Add(Ui.Uyari("Fark tolerans üstünde: sefer yalnızca yönetici onayı ve onay notuyla \"Mutabakat onaylandı\" yapılabilir."));
         icerik.Children.Add(ozet);
-        icerik.Children.Add(Ui.Buton("Şoför ekranı", "hayalet", "telefon", () => Gezgin.Sayfa("sofor-ekrani", new { id = sid })));
+        icerik.Children.Add(Ui.Buton("Şoför ekranı", "hayalet", "telefon", () => Gezgin.Sayfa("sofor-ekrani", new { sefer = sid })));
         return Ui.Bolum("Sefer mutabakatı", icerik);
     }
 
@@ -351,7 +351,7 @@ public static class FrArayuz
         }).ToList();
         // The row click uses the row index into the same list the rows were built from, so the two
         // lists must keep the same order.
-        var tablo = Ui.Tablo(["Rota", "Şoför", "Durum", "Durak:sag", "Nakit:sag"], rows, null, i => Gezgin.Sayfa("sofor-ekrani", new { id = seferler[i].Id }), "Kayıt bulunamadı.");
+        var tablo = Ui.Tablo(["Rota", "Şoför", "Durum", "Durak:sag", "Nakit:sag"], rows, null, i => Gezgin.Sayfa("sofor-ekrani", new { sefer = seferler[i].Id }), "Kayıt bulunamadı.");
         return tablo;
     }
 
@@ -425,7 +425,7 @@ public static class FrArayuz
             var gun = tarih; // kapanışa alınan gün
             satir.Cursor = Cursors.Hand;
             satir.ToolTip = "Bu günün özel siparişleri";
-            satir.MouseLeftButtonUp += (_, _) => Gezgin.Liste("ozel_siparis", new { tarih = gun });
+            satir.MouseLeftButtonUp += (_, _) => Gezgin.Liste("ozel_siparis", new { teslim_tarihi = gun });
             atolye.Children.Add(satir);
         }
         // Onay bekleyip 3 gün içinde teslim edilecek siparişler.

@@ -1,5 +1,5 @@
-using ALMERO.Belge;
-using ALMERO.Veri;
+using CY.Belge;
+using CY.Veri;
 
 namespace FirinRota;
 

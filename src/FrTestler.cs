@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ALMERO.Veri;
+using CY.Veri;
 using static FirinRota.Fr;
 
 namespace FirinRota

@@ -39,7 +39,7 @@ public static class SiparisMatrisiSayfasi
 
         var tarihK = TarihKutusu(tarih);
         var rotaSecim = Secim(rotalar.Select(x => new KeyValuePair<string, string>(x.Key.ToString(Inv), x.Value)),
-            rotaId != 0 ? rotaId.ToString(Inv) : null, width: 260);
+            rotaId != 0 ? rotaId.ToString(Inv) : null, null, genislik: 260);
 
         void Ac(string t, long r, bool kopya = false)
         {

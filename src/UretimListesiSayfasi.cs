@@ -1,5 +1,5 @@
-using ALMERO.Arayuz;
-using ALMERO.Veri;
+using CY.Arayuz;
+using CY.Veri;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -25,7 +25,7 @@ public static class UretimListesiSayfasi
         }
 
         // ---- Başlangıç değerleri: verilmediyse açılan plan, o da yoksa yarın ve gece vardiyası ----
-        ALMERO.Veri.Kayit acik = null;
+        CY.Veri.Kayit acik = null;
         // An opened plan supplies only defaults. Explicit tarih and vardiya parameters take
         // precedence over it.
         if (Fr.Metin(b.Al("v")) == "uretim_plani") acik = app.Bul("uretim_plani", Fr.Tamsayi(b.Al("id")));
@@ -38,8 +38,8 @@ public static class UretimListesiSayfasi
         if (!Fr.OzelGun.ContainsKey(ozelGun)) ozelGun = "normal";
         // Only the newest plan for the same date and shift is used (id DESC, take 1); older
         // duplicates are ignored when deciding between update and create.
-        ALMERO.Veri.Kayit mevcut = app.Listele("uretim_plani", new Kosul { ["uretim_tarihi"] = tarih, ["vardiya"] = vardiya }, "id DESC", 1, 0).FirstOrDefault();
-        var mevcutKalem = new Dictionary<long, ALMERO.Veri.Kayit>();
+        CY.Veri.Kayit mevcut = app.Listele("uretim_plani", new Kosul { ["uretim_tarihi"] = tarih, ["vardiya"] = vardiya }, "id DESC", 1, 0).FirstOrDefault();
+        var mevcutKalem = new Dictionary<long, CY.Veri.Kayit>();
         if (mevcut != null)
             foreach (var k in app.Kalemler("uretim_plani", mevcut.Id)) mevcutKalem[k.Tam("urun_id")] = k;
         // Any existing plan whose status is not "taslak" locks the screen: the boxes become
@@ -65,8 +65,8 @@ public static class UretimListesiSayfasi
 
         // ---- Seçimler (Hesapla ile sayfa yeniden hesaplanır) ----
         TarihAlani tarihK = FrArayuz.TarihKutusu(tarih);
-        SecimAlani vardiyaS = FrArayuz.Secim(Fr.Vardiya, vardiya, width: 130);
-        SecimAlani ozelS = FrArayuz.Secim(Fr.OzelGun, ozelGun, width: 150);
+        SecimAlani vardiyaS = FrArayuz.Secim(Fr.Vardiya, vardiya, null, genislik: 130);
+        SecimAlani ozelS = FrArayuz.Secim(Fr.OzelGun, ozelGun, null, genislik: 150);
 
         void Hesapla() => Yenilet(FrArayuz.TarihMetni(tarihK, tarih), vardiyaS.SeciliDeger ?? vardiya, ozelS.SeciliDeger ?? ozelGun);
 
@@ -104,7 +104,7 @@ public static class UretimListesiSayfasi
             // exists.
             if (guncel.Count == 0) { app.Bildir("uyari", "Bu gün için talep yok; plan oluşturulmadı."); return; }
             long id = 0;
-            var ek = new ALMERO.Veri.Kayit { ["sorumlu"] = Fr.KullaniciId(app) };
+            var ek = new CY.Veri.Kayit { ["sorumlu"] = Fr.KullaniciId(app) };
             // On failure KayitIslemleri.Dene returns false and nothing is announced or opened. id
             // stays 0 in that case.
             if (!KayitIslemleri.Dene(app, () => id = Fr.PlanKaydet(app, tarih, vardiya, guncel.Values, mevcut, ek))) return;
