@@ -60,9 +60,10 @@ public class Uygulama : IDisposable
             });
             Db.Sorgu("CREATE TABLE IF NOT EXISTS " + Db.Ad(ad) + " (`id` INTEGER PRIMARY KEY, `olusturma` TEXT" +
                 string.Concat(sutunlar.Select(s => ", " + s)) + ")");
+        }
+        foreach (var t in Sema.Tablolar.Values)
             if (t.Kalem != null && t.Bag != null)
                 Db.Sorgu("CREATE INDEX IF NOT EXISTS " + Db.Ad("ix_" + t.Kalem + "_" + t.Bag) + " ON " + Db.Ad(t.Kalem) + " (" + Db.Ad(t.Bag) + ")");
-        }
     }
 
     // ------------------------------------------------------------------ okuma
