@@ -180,6 +180,69 @@ public class KuralTestleri
     }
 
     [Fact]
+    public void Uretim_plani_talebi_tezgah_katsayisini_devredeni_hamur_un_ve_parti_hesabini_uygular()
+    {
+        using var o = new Ortam();
+        long pide = o.App.Kaydet("urun", new Kayit
+        {
+            ["ad"] = "Ramazan pidesi", ["kategori"] = "pide", ["gramaj"] = 200, ["pisme_kaybi_yuzde"] = 20, ["tezgah_gunluk"] = 10,
+            ["tepsi_kapasitesi"] = 8, ["toptan_fiyati"] = 10, ["aktif"] = 1,
+        });
+        long un = o.App.Kaydet("hammadde", new Kayit { ["ad"] = "Un", ["tur"] = "un", ["birim"] = "kg", ["aktif"] = 1 });
+        long su = o.App.Kaydet("hammadde", new Kayit { ["ad"] = "Su", ["tur"] = "su", ["birim"] = "lt", ["aktif"] = 1 });
+        o.App.Kaydet("recete", new Kayit { ["ad"] = "Pide hamuru", ["urun_id"] = pide, ["versiyon"] = 1, ["verim_adet"] = 20, ["karici_kapasite_un_kg"] = 4, ["aktif"] = 1 },
+            null, [new Kayit { ["hammadde_id"] = un, ["miktar"] = 5 }, new Kayit { ["hammadde_id"] = su, ["miktar"] = 3 }]);
+        string gun = Gun(2);
+        o.App.Kaydet("siparis", new Kayit { ["musteri_id"] = o.Musteri(), ["teslim_tarihi"] = gun, ["durum"] = "alindi" }, null, [new Kayit { ["urun_id"] = pide, ["adet"] = 30 }]);
+        o.App.Kaydet("ozel_siparis", new Kayit { ["musteri_adi"] = "Ayşe", ["teslim_tarihi"] = gun, ["urun_id"] = pide, ["adet"] = 2 });
+
+        Assert.Equal(14, Fr.TezgahTahmini(o.App, o.App.Bul("urun", pide)!, "arife"));
+        var satir = Fr.PlanSatirlari(o.App, gun, "ramazan", new Dictionary<long, long> { [pide] = 4 })[pide];
+        // 30 ordered + 2 special + 10 × 2.0 counter − 4 carried over = 48; 6 trays of 8; 48 × 250 g dough.
+        Assert.Equal((30L, 2L, 20L, 48L, 48L, 6L, 12m), (satir.Siparis, satir.Ozel, satir.Tezgah, satir.Onerilen, satir.Planlanan, satir.Tepsi, satir.Hamur));
+
+        long plan = Fr.PlanKaydet(o.App, gun, "gece", [satir], null);
+        var p = o.App.Bul("uretim_plani", plan)!;
+        Assert.Equal("taslak", p.Metin("durum"));
+        // 48 / 20 × 5 kg = 12 kg flour, 0.24 sacks rounded to 0.2.
+        Assert.Equal((12m, 12m, 0.2m), (p.Ondalik("toplam_hamur_kg"), p.Ondalik("toplam_un_kg"), p.Ondalik("un_cuval")));
+        var ihtiyac = Fr.HammaddeIhtiyaci(o.App, [new KeyValuePair<long, long>(pide, 48)]);
+        Assert.Equal(3, ihtiyac.Recete.Values.Single().Parti);
+        Assert.Equal(7.2m, ihtiyac.Hammadde[su]);
+
+        // Completing the plan with no flour in stock records the shortage; water is never short.
+        o.App.Kaydet("uretim_plani", new Kayit { ["durum"] = "tamamlandi" }, plan);
+        var not = o.App.Bul("uretim_plani", plan)!.Metin("stok_notu");
+        Assert.Contains("Stokta yetmeyen: Un 12,00", not);
+        Assert.DoesNotContain("Su", not);
+    }
+
+    [Fact]
+    public void Sefer_mutabakati_kapanista_sayilmayan_donusu_ve_yuklenmeden_teslim_edileni_fark_sayar()
+    {
+        using var o = new Ortam();
+        o.App.AyarYaz("sektor_kasa_toleransi", "20");
+        long a = o.Urun(fiyat: 10), b = o.Urun(fiyat: 10), m = o.Musteri();
+        long rota = o.App.Kaydet("rota", new Kayit { ["kod"] = "R1", ["ad"] = "Rota", ["kasa_farki_toleransi"] = null, ["aktif"] = 1 });
+        long sefer = o.App.Kaydet("sefer", new Kayit { ["tarih"] = Tr.Bugun(), ["rota_id"] = rota, ["durum"] = "yolda" }, null,
+            [new Kayit { ["urun_id"] = a, ["yuklenen_adet"] = 10 }]);
+        o.App.Kaydet("teslimat", new Kayit { ["sefer_id"] = sefer, ["musteri_id"] = m, ["durum"] = "teslim_edildi" }, null,
+            [new Kayit { ["urun_id"] = a, ["teslim_adet"] = 8 }, new Kayit { ["urun_id"] = b, ["teslim_adet"] = 3 }]);
+        var acik = o.App.Bul("sefer", sefer)!;
+        // On an open trip an uncounted return is no difference yet; the unloaded product already is.
+        Assert.Equal((3L, 0L), (acik.Tam("adet_farki"), acik.Tam("onay_gerekli")));
+        Assert.Equal(Tr.Bugun(), Fr.Gun(o.App.Bul("teslimat", o.App.Listele("teslimat", new Kosul { ["sefer_id"] = sefer }).Single().Id)!["tarih"]));
+
+        o.App.Kaydet("sefer", new Kayit { ["durum"] = "sofor_kapatti" }, sefer);
+        var kapali = o.App.Bul("sefer", sefer)!;
+        // Closed: the 2 expected back are missing, plus 3 unloaded: 5 × 10 = 50, over the tolerance of 20 from the settings.
+        Assert.Equal((5L, 50m, 1L), (kapali.Tam("adet_farki"), kapali.Ondalik("fark_tutari"), kapali.Tam("onay_gerekli")));
+        Assert.Equal(2, o.App.Kalemler("sefer", sefer).Single().Tam("fark"));
+        o.Giris("sofor");
+        HataVerir(() => o.App.Kaydet("sefer", new Kayit { ["durum"] = "onaylandi", ["onay_notu"] = "x" }, sefer), "yalnızca");
+    }
+
+    [Fact]
     public void Dusulen_iade_politikaya_gore_hesaplanir()
     {
         Assert.Equal(8, Fr.DusulenIade("tam_iade", 0, true, 8, 50));
