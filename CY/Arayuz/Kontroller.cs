@@ -524,19 +524,7 @@ public abstract class Alan : StackPanel
     {
         Etiket = etiket;
         Zorunlu = zorunlu;
-        if (!string.IsNullOrEmpty(etiket))
-        {
-            var t = new TextBlock { FontSize = 12, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 4), TextWrapping = TextWrapping.Wrap };
-            t.Inlines.Add(new System.Windows.Documents.Run(etiket));
-            if (zorunlu)
-            {
-                var y = new System.Windows.Documents.Run(" *");
-                y.SetResourceReference(System.Windows.Documents.TextElement.ForegroundProperty, "DangerBrush");
-                t.Inlines.Add(y);
-            }
-            t.SetResourceReference(TextBlock.ForegroundProperty, "MutedBrush");
-            Children.Add(t);
-        }
+        if (!string.IsNullOrEmpty(etiket)) Children.Add(Parcalar.EtiketYazisi(etiket, zorunlu));
     }
 
     /// <summary>Etiket metni.</summary>

@@ -33,6 +33,14 @@ internal static class Parcalar
     internal static FrameworkElement Etiketli(string etiket, bool zorunlu, UIElement icerik)
     {
         var y = new StackPanel { Margin = new Thickness(0, 0, 0, 12) };
+        y.Children.Add(EtiketYazisi(etiket, zorunlu));
+        y.Children.Add(icerik);
+        return y;
+    }
+
+    /// <summary>Soluk alan etiketi; zorunluysa kırmızı * ile.</summary>
+    internal static TextBlock EtiketYazisi(string etiket, bool zorunlu)
+    {
         var t = new TextBlock { FontSize = 12, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 4), TextWrapping = TextWrapping.Wrap };
         t.Inlines.Add(new System.Windows.Documents.Run(etiket));
         if (zorunlu)
@@ -42,9 +50,7 @@ internal static class Parcalar
             t.Inlines.Add(r);
         }
         t.SetResourceReference(TextBlock.ForegroundProperty, "MutedBrush");
-        y.Children.Add(t);
-        y.Children.Add(icerik);
-        return y;
+        return t;
     }
 
     /// <summary>Giriş kutularının (TextBox, PasswordBox, ComboBox) ortak görünümü.</summary>
