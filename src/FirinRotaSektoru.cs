@@ -315,7 +315,7 @@ namespace FirinRota
             if (kapanan != null)
                 yield return new EkranSenaryosu("sayfa-sofor-ekrani-gunsonu", "s:sofor-ekrani", new { sefer = kapanan.Id, sekme = "gunsonu" });
 
-            yield return new EkranSenaryosu("sayfa-sofor-ekrani-gun", "s:sofor-ekrani", new { gun = bugun });
+            yield return new EkranSenaryosu("sayfa-sofor-ekrani-gun", "s:sofor-ekrani", new { tarih = bugun });
 
             Kayit rota = app.Listele("rota", new Kosul { ["kod"] = "OSM" }, "id ASC", 1, 0).FirstOrDefault();
             if (rota != null)
