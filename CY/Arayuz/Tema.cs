@@ -182,7 +182,7 @@ public static class Tema
 
     // ------------------------------------------------------------------ renkler
 
-    /// <summary>Renk adı (gri, kirmizi, sari, yesil, mavi, turuncu, mor, pembe, lacivert ya da "#rrggbb")
+    /// <summary>Renk adı (gri, kirmizi, sari, yesil, mavi, turuncu, mor ya da "#rrggbb")
     /// → koyu ton fırça. Bilinmeyen ad gri.</summary>
     public static Brush Renk(string ad) => Donmus(Ton(ad).Ana);
 
@@ -202,8 +202,6 @@ public static class Tema
             case "mavi": return (Hex("#2563eb"), Hex("#1d4ed8"), Hex("#dbeafe"));
             case "turuncu": return (Hex("#ea580c"), Hex("#c2410c"), Hex("#ffedd5"));
             case "mor": return (Hex("#9333ea"), Hex("#7e22ce"), Hex("#f3e8ff"));
-            case "pembe": return (Hex("#db2777"), Hex("#be185d"), Hex("#fce7f3"));
-            case "lacivert": return (Hex("#1e3a8a"), Hex("#1e3a8a"), Hex("#e0e7ff"));
             case "gri": case "": return (Hex("#6b7280"), Hex("#4b5563"), Hex("#f3f4f6"));
         }
         if (RenkCoz(ad!) is { } c) return (c, Karistir(c, Colors.Black, 0.2), Karistir(c, Colors.White, 0.85));

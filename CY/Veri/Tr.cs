@@ -43,17 +43,15 @@ public static class Tr
         return new DateTime(b.Year, b.Month, 1).ToString("yyyy-MM-dd", Inv);
     }
 
-    /// <summary>Tarihe gün, ay ya da yıl ekler (<paramref name="birim"/>: "day", "month", "year").
+    /// <summary>Tarihe gün ya da yıl ekler (<paramref name="birim"/>: "day", "year").
     /// Saatli tarih saatli döner. Geçersiz tarih aynen döner.</summary>
     public static string TarihEkle(string tarih, int miktar, string birim = "day")
     {
         if (Cevir.Tarih(tarih) is not { } d) return tarih;
         d = birim.Trim().ToLowerInvariant() switch
         {
-            "day" or "days" or "gun" or "gün" => d.AddDays(miktar),
-            "week" or "weeks" or "hafta" => d.AddDays(7 * miktar),
-            "month" or "months" or "ay" => d.AddMonths(miktar),
-            "year" or "years" or "yil" or "yıl" => d.AddYears(miktar),
+            "day" => d.AddDays(miktar),
+            "year" => d.AddYears(miktar),
             _ => throw new ArgumentException("Bilinmeyen tarih birimi: " + birim, nameof(birim))
         };
         return d.ToString(tarih.Trim().Length > 10 ? "yyyy-MM-dd HH:mm:ss" : "yyyy-MM-dd", Inv);
