@@ -241,7 +241,8 @@ internal sealed class AnaPencere : Window
         return Kaydirmali(Parcalar.EkranBasligi("Pano", (firma.Length > 0 ? firma + " · " : "") + Tr.TarihUzun(Tr.Bugun())), y);
     }
 
-    /// <summary>Ayarlar: firma adı ve şemanın sektör ayarları ("sektor_" + anahtar). Yalnız yönetici kaydeder.</summary>
+    /// <summary>Ayarlar: firma adı ve şemanın sektör ayarları ("sektor_" + anahtar). Yalnız yönetici kaydeder ve
+    /// kullanıcıları görür.</summary>
     private UIElement Ayarlar()
     {
         bool yonetici = _app.Kimlik.Kullanici is null || _app.Kimlik.Yonetici;
@@ -278,17 +279,51 @@ internal sealed class AnaPencere : Window
                 }
             }));
         else form.Children.Insert(0, new Border { Margin = new Thickness(0, 0, 0, 12), Child = Ui.Uyari("Ayarları yalnız yönetici değiştirebilir.", "bilgi") });
-        return Kaydirmali(Parcalar.EkranBasligi("Ayarlar", _sektor.Marka.Ad + " " + _sektor.Marka.Surum, aksiyonlar), Ui.Kart(form));
+        var govde = Ui.Dikey(16, Ui.Kart(form), yonetici ? Ui.Kart(Kullanicilar(), "Kullanıcılar") : null);
+        return Kaydirmali(Parcalar.EkranBasligi("Ayarlar", _sektor.Marka.Ad + " " + _sektor.Marka.Surum, aksiyonlar), govde);
+    }
+
+    /// <summary>Etkin kullanıcılar (ad, e-posta, rol) ve yeni kullanıcı formu (şemanın rolleriyle, KullaniciOlustur).</summary>
+    private UIElement Kullanicilar()
+    {
+        string RolAdi(string r) => _app.Sema.Roller.GetValueOrDefault(r)?.Etiket is { Length: > 0 } e ? e : r;
+        var tablo = Ui.Tablo(["Ad soyad", "E-posta", "Rol"],
+            _app.Kullanicilar().Select(k => new object?[] { k.Metin("ad_soyad"), k.Metin("eposta"), RolAdi(k.Metin("rol")) }));
+        var ad = Ui.Metin("Ad soyad", null, null, true);
+        var eposta = Ui.Metin("E-posta", null, "ornek@firma.com", true);
+        var sifre = Parcalar.Kutu(new PasswordBox());
+        var rol = Ui.Secim("Rol", _app.Sema.Roller.Keys.Select(r => new SecimOgesi(r, RolAdi(r))), null, "Seçiniz…", true);
+        var hata = Ui.Yazi("", boyut: 12.5, sar: true);
+        hata.SetResourceReference(TextBlock.ForegroundProperty, "DangerBrush");
+        var ekle = Ui.Buton("Kullanıcı ekle", "ana", "ekle", () =>
+        {
+            var (a, e) = ((ad.Deger ?? "").Trim(), (eposta.Deger ?? "").Trim());
+            if (a.Length == 0 || e.Length == 0 || sifre.Password.Length == 0 || rol.SeciliDeger is null) { hata.Text = "Tüm alanları doldurun."; return; }
+            if (sifre.Password.Length < 4) { hata.Text = "Parola en az 4 karakter olmalı."; return; }
+            try { _app.KullaniciOlustur(a, e, sifre.Password, rol.SeciliDeger); }
+            catch (Hata h) { hata.Text = h.Message; return; }
+            _app.Bildir("basari", "Kullanıcı eklendi: " + a);
+            Git("ayarlar", new());
+        });
+        ekle.HorizontalAlignment = HorizontalAlignment.Left;
+        var yeni = new StackPanel { Width = 420, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 16, 0, 0) };
+        yeni.Children.Add(Ui.Yazi("Yeni kullanıcı", kalin: true));
+        foreach (var oge in new FrameworkElement[] { ad, eposta, Parcalar.Etiketli("Parola", true, sifre), rol, hata, ekle })
+        {
+            oge.Margin = new Thickness(0, 8, 0, 0);
+            yeni.Children.Add(oge);
+        }
+        return Ui.Dikey(0, tablo, yeni);
     }
 
     // ------------------------------------------------------------------ çıkış
 
-    /// <summary>Oturumu kapatır ve giriş penceresine döner.</summary>
+    /// <summary>Oturumu kapatır ve açık dosyanın giriş penceresine döner.</summary>
     private void CikisYap()
     {
         KayitFormu.HepsiniKapat();
         _app.CikisYap();
-        var giris = new GirisPenceresi(_sektor);
+        var giris = new GirisPenceresi(_sektor, _app.Dosya);
         Application.Current.MainWindow = giris;
         giris.Show();
         Close();

@@ -31,23 +31,24 @@ internal static class Masaustu
 }
 
 /// <summary>
-/// Başlangıç penceresi: solda marka (ad, slogan, giriş maddeleri), sağda firma dosyasında kullanıcı varsa giriş
-/// formu, yoksa yeni firma formu; her iki durumda da demo düğmesi. Başarılı girişte ana pencere açılır.
+/// Başlangıç penceresi: solda marka (ad, slogan, giriş maddeleri), sağda açılan dosyada (firma ya da çıkış yapılan
+/// dosya) kullanıcı varsa giriş formu, yoksa yeni firma formu; her iki durumda da demo düğmesi. Başarılı girişte ana
+/// pencere açılır.
 /// </summary>
 internal sealed class GirisPenceresi : Window
 {
     private readonly Sektor _sektor;
-    private readonly string _firmaYolu;
+    private readonly string _dosya;
     private Uygulama? _app;
     private readonly TextBlock _hata = Ui.Yazi("", boyut: 12.5, sar: true);
     private readonly TextBlock _durum = Ui.Yazi("", ikinci: true, boyut: 12, sar: true);
     private readonly List<UIElement> _kilitlenen = new();
 
-    /// <summary>Giriş penceresi; firma dosyası varsa açılır ve kullanıcıları okunur.</summary>
-    internal GirisPenceresi(Sektor sektor)
+    /// <summary>Giriş penceresi; <paramref name="dosya"/> (verilmezse firma dosyası) varsa açılır ve kullanıcıları okunur.</summary>
+    internal GirisPenceresi(Sektor sektor, string? dosya = null)
     {
         _sektor = sektor;
-        _firmaYolu = FirmaDosyalari.FirmaYolu(sektor);
+        _dosya = dosya ?? FirmaDosyalari.FirmaYolu(sektor);
         Title = sektor.Marka.Ad;
         Width = 1000;
         Height = 700;
@@ -64,9 +65,9 @@ internal sealed class GirisPenceresi : Window
         bool kullaniciVar = false;
         try
         {
-            if (File.Exists(_firmaYolu))
+            if (File.Exists(_dosya))
             {
-                _app = new Uygulama(sektor, _firmaYolu);
+                _app = new Uygulama(sektor, _dosya);
                 kullaniciVar = _app.Kullanicilar().Count > 0;
             }
         }
@@ -201,7 +202,14 @@ internal sealed class GirisPenceresi : Window
             AnaPencereyiAc(_app);
         });
         Loaded += (_, _) => eposta.Kutu.Focus();
-        return Form("Giriş", string.IsNullOrEmpty(firma) ? null : firma, [eposta, Parcalar.Etiketli("Parola", false, sifre)], giris);
+        var form = (Panel)Form("Giriş", string.IsNullOrEmpty(firma) ? null : firma, [eposta, Parcalar.Etiketli("Parola", false, sifre)], giris);
+        if (_dosya != FirmaDosyalari.FirmaYolu(_sektor))
+        {
+            var firmaya = Ui.Baglanti("Firma girişine dön", () => PencereAc(new GirisPenceresi(_sektor)));
+            firmaya.Margin = new Thickness(0, 10, 0, 0);
+            form.Children.Insert(form.Children.IndexOf(giris) + 1, firmaya);
+        }
+        return form;
     }
 
     /// <summary>Kullanıcısı olmayan firma: firma adı ve yönetici hesabı oluşturulur.</summary>
@@ -222,7 +230,7 @@ internal sealed class GirisPenceresi : Window
             if (sifre.Password.Length < 4) { HataGoster("Parola en az 4 karakter olmalı."); return; }
             try
             {
-                _app ??= new Uygulama(_sektor, _firmaYolu);
+                _app ??= new Uygulama(_sektor, _dosya);
                 _app.AyarYaz("firma_adi", f);
                 _app.KullaniciOlustur(y, e, sifre.Password, "yonetici");
                 if (!_app.GirisYap(e, sifre.Password)) { HataGoster("Giriş yapılamadı."); return; }
@@ -249,6 +257,7 @@ internal sealed class GirisPenceresi : Window
         Mouse.OverrideCursor = Cursors.Wait;
         _durum.Text = "Demo verisi hazırlanıyor…";
         Uygulama? demo = null;
+        if (_app?.Dosya == FirmaDosyalari.DemoYolu(_sektor)) { _app.Dispose(); _app = null; }
         try
         {
             demo = await Task.Run(() => FirmaDosyalari.DemoKur(_sektor, FirmaDosyalari.DemoYolu(_sektor)));
@@ -273,9 +282,14 @@ internal sealed class GirisPenceresi : Window
     private void AnaPencereyiAc(Uygulama app)
     {
         _app = null;
-        var ana = new AnaPencere(_sektor, app);
-        Application.Current.MainWindow = ana;
-        ana.Show();
+        PencereAc(new AnaPencere(_sektor, app));
+    }
+
+    /// <summary>Pencereyi ana pencere yapıp gösterir ve bu pencereyi kapatır.</summary>
+    private void PencereAc(Window pencere)
+    {
+        Application.Current.MainWindow = pencere;
+        pencere.Show();
         Close();
     }
 

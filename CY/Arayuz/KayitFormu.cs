@@ -313,7 +313,7 @@ internal sealed class KayitFormu : Window
             }
             sutun.Header = baslik;
             if (AlanBicimi.Sayisal(a)) sutun.HeaderStyle = Parcalar.SagBaslik(g);
-            sutun.MinWidth = 60;
+            sutun.MinWidth = a.Tur == "baglanti" ? 200 : 60;
             sutun.Width = a.Tur is "metin" or "uzun_metin" or "baglanti"
                 ? new DataGridLength(1, DataGridLengthUnitType.Star)
                 : new DataGridLength(1, DataGridLengthUnitType.Auto);

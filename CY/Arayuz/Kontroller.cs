@@ -312,7 +312,9 @@ public class TabloGorunumu : Border
         if (_akisModu == akis) return;
         _akisModu = akis;
         HepsiniAyir();
-        Child = akis ? AkisKur() : IzgaraKur();
+        // Yalnız piksel genişlikli sütunlar dar alana sığmazsa tablo yatay kaydırılır.
+        var pikseller = _sutunlar.Select(s => Genislik(s)).ToList();
+        Child = akis ? AkisKur() : pikseller.All(g => g.IsAbsolute) ? Ui.GenisTablo(IzgaraKur(), pikseller.Sum(g => g.Value)) : IzgaraKur();
     }
 
     // ---- ızgara düzeni

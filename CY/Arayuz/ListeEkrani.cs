@@ -147,7 +147,7 @@ internal sealed class ListeEkrani : DockPanel
             _izgara.Columns.Add(new DataGridTextColumn
             {
                 Header = baslik,
-                HeaderStyle = AlanBicimi.Sayisal(a) ? Parcalar.SagBaslik(_izgara) : null,
+                HeaderStyle = AlanBicimi.Sayisal(a) ? Parcalar.SagBaslik(_izgara) : _izgara.ColumnHeaderStyle,
                 Binding = new Binding(yol) { Mode = BindingMode.OneWay },
                 ElementStyle = stil,
                 Width = AlanBicimi.Sayisal(a) || a?.Tur is "tarih" or "bayrak"

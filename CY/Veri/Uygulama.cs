@@ -155,7 +155,12 @@ public class Uygulama : IDisposable
         if (k is null) return id == 0 ? "" : "#" + id.ToString(Inv);
         var t = Sema.Tablo(tablo);
         var ad = string.Join(" · ", t.Gorunum.Select(a =>
-            t.Alanlar.GetValueOrDefault(a) is { Tur: "baglanti", Tablo: { } bt } ? GorunumAdi(bt, k.Tam(a)) : k.Metin(a)).Where(x => x != ""));
+            t.Alanlar.GetValueOrDefault(a) switch
+            {
+                { Tur: "baglanti", Tablo: { } bt } => GorunumAdi(bt, k.Tam(a)),
+                { Tur: "tarih" } => Tr.TarihBicim(k[a]),
+                _ => k.Metin(a),
+            }).Where(x => x != ""));
         return ad != "" ? ad : "#" + id.ToString(Inv);
     }
 
@@ -206,7 +211,7 @@ public class Uygulama : IDisposable
             Formuller(t, k);
             var hatalar = new Dictionary<string, string>(StringComparer.Ordinal);
             foreach (var (alan, a) in t.Alanlar)
-                if (a.Zorunlu && !a.SaltOkunur && Cevir.NullVeyaBos(k[alan])) hatalar[alan] = (a.Etiket != "" ? a.Etiket : alan) + " zorunludur.";
+                if (a.Zorunlu && !a.SaltOkunur && (Cevir.NullVeyaBos(k[alan]) || a.Tur == "baglanti" && Cevir.Tam(k[alan]) == 0)) hatalar[alan] = (a.Etiket != "" ? a.Etiket : alan) + " zorunludur.";
             if (hatalar.Count > 0) throw new DogrulamaHatasi(hatalar);
             if (Davranis.KaydetOnceler.TryGetValue(tablo, out var onceler))
                 foreach (var once in onceler) k = once(k, eski, this, kl);

@@ -33,6 +33,15 @@ public class CatiTestleri
     }
 
     [Fact]
+    public void Zorunlu_baglanti_0_ise_eksik_sayilir()
+    {
+        using var o = new Ortam();
+        var h = Assert.Throws<DogrulamaHatasi>(() => o.App.Kaydet("tahsilat", new Kayit { ["musteri_id"] = 0L, ["tutar"] = 0m, ["tarih"] = Tr.Bugun() }));
+        Assert.Equal("Müşteri zorunludur.", h.Hatalar["musteri_id"]);
+        Assert.Equal(0, o.App.Say("tahsilat", new Kosul()));
+    }
+
+    [Fact]
     public void Kosul_islecleri_dizileri_bos_degeri_ve_gun_belirteclerini_cozer()
     {
         using var o = new Ortam();
