@@ -81,7 +81,7 @@ internal sealed class AnaPencere : Window
 
         var marka = new StackPanel { Margin = new Thickness(18, 18, 18, 12) };
         var ad = new StackPanel { Orientation = Orientation.Horizontal };
-        var simge = Parcalar.Simge(_sektor.Marka.Ikon, 20);
+        var simge = Ui.SimgeYazisi(_sektor.Marka.Ikon, 20, null);
         simge.Margin = new Thickness(0, 0, 8, 0);
         simge.SetResourceReference(TextBlock.ForegroundProperty, "AccentBrush");
         ad.Children.Add(simge);
@@ -187,10 +187,9 @@ internal sealed class AnaPencere : Window
                 "pano" => Pano(),
                 "ayarlar" => Ayarlar(),
                 _ when oge.StartsWith("t:", StringComparison.Ordinal) => new ListeEkrani(_app, ad, parametreler),
-                _ when oge.StartsWith("s:", StringComparison.Ordinal) =>
-                    _app.Davranis.Sayfalar.TryGetValue(ad, out var s) ? new SayfaKabi(_app, Gezgin.Etiket(_app, oge), s, parametreler) : Bulunamadi("Sayfa", ad),
-                _ when oge.StartsWith("r:", StringComparison.Ordinal) =>
-                    _app.Davranis.Raporlar.TryGetValue(ad, out var r) ? new SayfaKabi(_app, Gezgin.Etiket(_app, oge), r, parametreler) : Bulunamadi("Rapor", ad),
+                _ when Gezgin.Cizim(_app, oge) is { } ciz => new SayfaKabi(_app, Gezgin.Etiket(_app, oge), ciz, parametreler),
+                _ when oge.StartsWith("s:", StringComparison.Ordinal) => Bulunamadi("Sayfa", ad),
+                _ when oge.StartsWith("r:", StringComparison.Ordinal) => Bulunamadi("Rapor", ad),
                 _ => Bulunamadi("Ekran", oge),
             };
         }

@@ -8,9 +8,6 @@ namespace CY.Arayuz;
 /// <summary>Tabloyu CSV dosyasına aktarma (Excel için: UTF-8 BOM, ";" ayırıcı).</summary>
 public static class DisaAktar
 {
-    /// <summary>Türkçe ondalık ayırıcı (binliksiz), kültür verisine bağlı kalmadan.</summary>
-    private static readonly NumberFormatInfo TrSayi = new() { NumberDecimalSeparator = ",", NegativeSign = "-" };
-
     /// <summary>Kaydetme penceresiyle dosya seçtirir ve tabloyu CSV olarak yazar; yazınca "basari" bildirir.</summary>
     public static void Tablo(Uygulama app, string dosyaAdi, string baslik, string[] sutunlar, List<IReadOnlyList<object?>> satirlar)
     {
@@ -45,17 +42,8 @@ public static class DisaAktar
         return s.ToString();
     }
 
-    /// <summary>Hücre metni: ondalıklar Türkçe virgüllü (binliksiz), tarihler yyyy-MM-dd.</summary>
-    private static string Metin(object? h) => h switch
-    {
-        null => "",
-        string m => m,
-        bool b => b ? "1" : "0",
-        DateTime t => t.TimeOfDay == TimeSpan.Zero ? t.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : t.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
-        decimal or double or float => ((IFormattable)h).ToString("0.##########", TrSayi),
-        IFormattable f => f.ToString(null, CultureInfo.InvariantCulture),
-        _ => h.ToString() ?? "",
-    };
+    /// <summary>Hücre metni: metin aynen, tam sayılar değişmez biçimde (çağıran metin ve tam sayı verir).</summary>
+    private static string Metin(object? h) => h is IFormattable f ? f.ToString(null, CultureInfo.InvariantCulture) : h?.ToString() ?? "";
 
     /// <summary>";", tırnak ya da satır sonu içeren alan tırnağa alınır, içteki tırnaklar ikilenir.</summary>
     private static string Alan(string m) =>

@@ -63,11 +63,7 @@ public static class EkranKaydi
     private static FrameworkElement Ciz(Uygulama app, EkranSenaryosu s)
     {
         var h = s.Hedef;
-        var ad = h.Length > 2 ? h[2..] : "";
-        Func<Uygulama, SayfaBaglami, object>? ciz = null;
-        if (h.StartsWith("s:", StringComparison.Ordinal)) app.Davranis.Sayfalar.TryGetValue(ad, out ciz);
-        else if (h.StartsWith("r:", StringComparison.Ordinal)) app.Davranis.Raporlar.TryGetValue(ad, out ciz);
-        if (ciz is null) throw new Hata("Sayfa ya da rapor bulunamadı: " + h);
+        var ciz = Gezgin.Cizim(app, h) ?? throw new Hata("Sayfa ya da rapor bulunamadı: " + h);
 
         var sonuc = ciz(app, new SayfaBaglami(SayfaBaglami.Parametrele(s.Parametreler), () => { }));
         var baslik = Gezgin.Etiket(app, h);

@@ -48,6 +48,11 @@ public static class Gezgin
         }
     }
 
+    /// <summary>"s:sayfa" ya da "r:rapor" öğesinin çizim işlevi; kayıtlı değilse null.</summary>
+    internal static Func<Uygulama, SayfaBaglami, object>? Cizim(Uygulama app, string oge) =>
+        (oge.StartsWith("s:", StringComparison.Ordinal) ? app.Davranis.Sayfalar
+            : oge.StartsWith("r:", StringComparison.Ordinal) ? app.Davranis.Raporlar : null)?.GetValueOrDefault(oge[2..]);
+
     /// <summary>Menü öğesinin ("t:tablo", "s:sayfa", "r:rapor") etiketi: menü grubunun etiketi, tablonun
     /// etiketi ya da addan türetilen metin.</summary>
     internal static string Etiket(Uygulama app, string oge)

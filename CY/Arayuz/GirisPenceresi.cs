@@ -105,9 +105,8 @@ internal sealed class GirisPenceresi : Window
     {
         var m = _sektor.Marka;
         var y = new StackPanel { Margin = new Thickness(36, 40, 36, 28) };
-        var simge = Parcalar.Simge(m.Ikon, 34);
+        var simge = Ui.SimgeYazisi(m.Ikon, 34, System.Windows.Media.Brushes.White);
         simge.HorizontalAlignment = HorizontalAlignment.Left;
-        simge.Foreground = System.Windows.Media.Brushes.White;
         y.Children.Add(simge);
         y.Children.Add(Beyaz(m.Ad, 30, true, new Thickness(0, 10, 0, 0)));
         if (m.Sektor.Length > 0) y.Children.Add(Beyaz(m.Sektor, 13, false, new Thickness(0, 4, 0, 14), 0.8));
@@ -117,10 +116,9 @@ internal sealed class GirisPenceresi : Window
             var p = madde.Split('|', 2);
             var (ikon, metin) = p.Length == 2 ? (p[0], p[1]) : ("", p[0]);
             var satir = new DockPanel { Margin = new Thickness(0, 10, 0, 0), LastChildFill = true };
-            var s = Parcalar.Simge(ikon, 16);
+            var s = Ui.SimgeYazisi(ikon, 16, System.Windows.Media.Brushes.White);
             s.Width = 26;
             s.VerticalAlignment = VerticalAlignment.Top;
-            s.Foreground = System.Windows.Media.Brushes.White;
             DockPanel.SetDock(s, Dock.Left);
             satir.Children.Add(s);
             satir.Children.Add(Beyaz(metin, 13, false, new Thickness(6, 0, 0, 0), 0.92));

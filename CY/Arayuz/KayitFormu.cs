@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
-using System.Windows.Markup;
 using CY.Veri;
 
 namespace CY.Arayuz;
@@ -166,11 +165,7 @@ internal sealed class KayitFormu : Window
         {
             case "uzun_metin":
             {
-                var tb = Parcalar.Kutu(new TextBox
-                {
-                    Text = AlanBicimi.Duzenleme(a, deger), AcceptsReturn = true, TextWrapping = TextWrapping.Wrap,
-                    MinHeight = 70, VerticalContentAlignment = VerticalAlignment.Top,
-                });
+                var tb = Parcalar.Kutu(new TextBox { Text = AlanBicimi.Duzenleme(a, deger), AcceptsReturn = true, TextWrapping = TextWrapping.Wrap });
                 tb.MinHeight = 70;
                 tb.VerticalContentAlignment = VerticalAlignment.Top;
                 _girisler.Add((alan, a, () => tb.Text));
@@ -178,14 +173,9 @@ internal sealed class KayitFormu : Window
             }
             case "tarih":
             {
-                var dp = new DatePicker
-                {
-                    SelectedDate = Cevir.Tarih(deger)?.Date, SelectedDateFormat = DatePickerFormat.Short,
-                    Language = XmlLanguage.GetLanguage("tr-TR"), MinHeight = 30, FontSize = 13, VerticalContentAlignment = VerticalAlignment.Center,
-                };
-                dp.SetResourceReference(BorderBrushProperty, "LineBrush");
-                _girisler.Add((alan, a, () => dp.SelectedDate));
-                return Parcalar.Etiketli(etiket, zorunlu, dp);
+                var ta = new TarihAlani(Cevir.Tarih(deger)?.Date);
+                _girisler.Add((alan, a, () => ta.Deger));
+                return Parcalar.Etiketli(etiket, zorunlu, ta);
             }
             case "bayrak":
             {
@@ -274,7 +264,7 @@ internal sealed class KayitFormu : Window
         var alanlar = kTanim.Alanlar.Where(p => p.Key != _t.Bag).ToList();
         _kalemler = new ObservableCollection<KalemSatiri>();
         if (_id is long id)
-            foreach (var k in _app.Kalemler(_tablo, id)) _kalemler.Add(KalemSatiri(kt, alanlar, k));
+            foreach (var k in _app.Kalemler(_tablo, id)) _kalemler.Add(KalemSatiri(alanlar, k));
 
         var g = new DataGrid
         {
@@ -288,14 +278,7 @@ internal sealed class KayitFormu : Window
             var baslik = AlanBicimi.Etiket(kTanim, alan);
             var yol = new Binding("[" + alan + "]") { Mode = BindingMode.TwoWay, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged };
             DataGridColumn sutun;
-            if (a.SaltOkunur)
-            {
-                yol.Mode = BindingMode.OneWay;
-                sutun = new DataGridTextColumn { Binding = yol, IsReadOnly = true, ElementStyle = Hiza(AlanBicimi.Sayisal(a)) };
-            }
-            else if (a.Tur == "bayrak")
-                sutun = new DataGridCheckBoxColumn { Binding = yol };
-            else if (a.Tur is "secim" or "baglanti" or "kullanici")
+            if (a.Tur is "secim" or "baglanti" or "kullanici")
             {
                 var ogeler = new List<Oge> { new(null, "—") };
                 ogeler.AddRange(Secenekler(kt, alan, a));
@@ -327,7 +310,7 @@ internal sealed class KayitFormu : Window
             eylem = Ui.Yatay(8,
                 Ui.Buton("Satır ekle", "ikincil", "ekle", () =>
                 {
-                    var yeni = KalemSatiri(kt, alanlar, _app.Yeni(kt));
+                    var yeni = KalemSatiri(alanlar, _app.Yeni(kt));
                     _kalemler.Add(yeni);
                     _kalemDegisti = true;
                     g.ScrollIntoView(yeni);
@@ -351,15 +334,12 @@ internal sealed class KayitFormu : Window
         return s;
     }
 
-    /// <summary>Kalem kaydını ızgara satırına çevirir: düzenlenen alanlar metin/seçim değeri, hesaplananlar gösterim metni.</summary>
-    private KalemSatiri KalemSatiri(string kt, List<KeyValuePair<string, AlanTanimi>> alanlar, Kayit k)
+    /// <summary>Kalem kaydını ızgara satırına çevirir: alanlar düzenleme metni ya da seçim değeri.</summary>
+    private KalemSatiri KalemSatiri(List<KeyValuePair<string, AlanTanimi>> alanlar, Kayit k)
     {
         var s = new KalemSatiri { Id = k.Id };
         foreach (var (alan, a) in alanlar)
-            s[alan] = a.SaltOkunur ? AlanBicimi.Goster(_app, kt, alan, k[alan])
-                : a.Tur == "bayrak" ? !Cevir.Bos(k[alan])
-                : a.Tur is "secim" or "baglanti" or "kullanici" ? SecimDegeri(a, k[alan])
-                : AlanBicimi.Duzenleme(a, k[alan]);
+            s[alan] = a.Tur is "secim" or "baglanti" or "kullanici" ? SecimDegeri(a, k[alan]) : AlanBicimi.Duzenleme(a, k[alan]);
         return s;
     }
 
@@ -368,7 +348,7 @@ internal sealed class KayitFormu : Window
     {
         if (_kalemler is null || !_kalemDegisti) return null;
         var kTanim = _app.Sema.Tablo(_t.Kalem!);
-        var alanlar = kTanim.Alanlar.Where(p => p.Key != _t.Bag && !p.Value.SaltOkunur).ToList();
+        var alanlar = kTanim.Alanlar.Where(p => p.Key != _t.Bag).ToList();
         var sonuc = new List<Kayit>();
         int no = 0;
         foreach (var s in _kalemler)
@@ -517,7 +497,7 @@ internal sealed class KalemSatiri
     /// <summary>Kayıtlı kalemin id'si; yeni satırda 0.</summary>
     public long Id { get; init; }
 
-    /// <summary>Alanın düzenleme değeri (metin, seçim değeri ya da bayrak).</summary>
+    /// <summary>Alanın düzenleme değeri (metin ya da seçim değeri).</summary>
     public object? this[string alan]
     {
         get => _degerler.GetValueOrDefault(alan);

@@ -518,53 +518,21 @@ public class TabloGorunumu : Border
 
 // ====================================================================== form alanları
 
-/// <summary>Form alanlarının ortak tabanı: üstte etiket, altta giriş, en altta ipucu ya da hata.</summary>
+/// <summary>Form alanlarının ortak tabanı: üstte etiket (varsa), altta giriş.</summary>
 public abstract class Alan : StackPanel
 {
     /// <summary>Etiketi (boşsa etiketsiz) ve zorunluluk işaretiyle alan.</summary>
     protected Alan(string? etiket, bool zorunlu)
     {
-        Etiket = etiket;
-        Zorunlu = zorunlu;
         if (!string.IsNullOrEmpty(etiket)) Children.Add(Parcalar.EtiketYazisi(etiket, zorunlu));
-    }
-
-    /// <summary>Etiket metni.</summary>
-    public string? Etiket { get; }
-    /// <summary>Zorunlu alan mı (etikette * gösterilir).</summary>
-    public bool Zorunlu { get; }
-
-    /// <summary>Girişin altına ipucu ve hata metni ekler.</summary>
-    protected void AltBilgi(string? ipucu, string? hata)
-    {
-        if (!string.IsNullOrEmpty(ipucu)) Children.Add(AltYazi(ipucu, "MutedBrush"));
-        if (!string.IsNullOrEmpty(hata)) Children.Add(AltYazi(hata, "DangerBrush"));
-    }
-
-    private static TextBlock AltYazi(string metin, string firca)
-    {
-        var t = new TextBlock { Text = metin, FontSize = 11.5, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 3, 0, 0) };
-        t.SetResourceReference(TextBlock.ForegroundProperty, firca);
-        return t;
-    }
-
-    /// <summary>Giriş kutularının ortak görünümü.</summary>
-    internal static void KutuGorunumu(Control k)
-    {
-        k.MinHeight = 30;
-        k.Padding = new Thickness(6, 4, 6, 4);
-        k.FontSize = 13;
-        k.VerticalContentAlignment = VerticalAlignment.Center;
-        k.SetResourceReference(Control.BorderBrushProperty, "LineBrush");
     }
 }
 
-/// <summary>Tarih alanı (DatePicker; Türkçe gösterim).</summary>
+/// <summary>Tarih alanı (DatePicker; Türkçe gösterim), etiketsiz.</summary>
 public class TarihAlani : Alan
 {
-    /// <summary>Tarih alanı; <paramref name="degisti"/> seçim değişince çağrılır.</summary>
-    public TarihAlani(string? etiket, DateTime? deger, bool zorunlu = false, string? ipucu = null, Action<DateTime?>? degisti = null)
-        : base(etiket, zorunlu)
+    /// <summary>Tarih alanı.</summary>
+    public TarihAlani(DateTime? deger) : base(null, false)
     {
         Secici = new DatePicker
         {
@@ -573,39 +541,29 @@ public class TarihAlani : Alan
             VerticalContentAlignment = VerticalAlignment.Center,
         };
         Secici.SetResourceReference(Control.BorderBrushProperty, "LineBrush");
-        if (degisti is not null) Secici.SelectedDateChanged += (_, _) => degisti(Secici.SelectedDate);
         Children.Add(Secici);
-        AltBilgi(ipucu, null);
     }
 
     /// <summary>İçteki DatePicker.</summary>
     public DatePicker Secici { get; }
 
     /// <summary>Seçili tarih (saat yok); boşsa null.</summary>
-    public DateTime? Deger
-    {
-        get => Secici.SelectedDate?.Date;
-        set => Secici.SelectedDate = value?.Date;
-    }
+    public DateTime? Deger => Secici.SelectedDate?.Date;
 }
 
 /// <summary>Seçim alanı (ComboBox); değerler metin, boş öğe null döner.</summary>
 public class SecimAlani : Alan
 {
     /// <summary>Seçim alanı; <paramref name="bosEtiket"/> verilirse başa boş değerli öğe eklenir.</summary>
-    public SecimAlani(string? etiket, IEnumerable<SecimOgesi> ogeler, string? secili, string? bosEtiket = null,
-        bool zorunlu = false, string? ipucu = null, string? hata = null, Action<string?>? degisti = null)
+    public SecimAlani(string? etiket, IEnumerable<SecimOgesi> ogeler, string? secili, string? bosEtiket = null, bool zorunlu = false)
         : base(etiket, zorunlu)
     {
-        Kutu = new ComboBox { IsEditable = false };
-        KutuGorunumu(Kutu);
+        Kutu = Parcalar.Kutu(new ComboBox { IsEditable = false });
         if (bosEtiket is not null) Kutu.Items.Add(new ComboBoxItem { Content = bosEtiket, Tag = "" });
         foreach (var o in ogeler) Kutu.Items.Add(new ComboBoxItem { Content = o.Etiket, Tag = o.Deger ?? "" });
         SeciliDeger = secili;
         if (Kutu.SelectedIndex < 0 && bosEtiket is not null) Kutu.SelectedIndex = 0;
-        if (degisti is not null) Kutu.SelectionChanged += (_, _) => degisti(SeciliDeger);
         Children.Add(Kutu);
-        AltBilgi(ipucu, hata);
     }
 
     /// <summary>İçteki ComboBox.</summary>
@@ -631,8 +589,7 @@ public class MetinAlani : Alan
     /// <summary>Metin alanı; <paramref name="yer"/> boşken görünen soluk metindir.</summary>
     public MetinAlani(string? etiket, string? deger, string? yer = null, bool zorunlu = false) : base(etiket, zorunlu)
     {
-        Kutu = new TextBox { Text = deger ?? "" };
-        KutuGorunumu(Kutu);
+        Kutu = Parcalar.Kutu(new TextBox { Text = deger ?? "" });
         _yer = new TextBlock
         {
             Text = yer ?? "", FontSize = 13, IsHitTestVisible = false, VerticalAlignment = VerticalAlignment.Center,
@@ -651,11 +608,7 @@ public class MetinAlani : Alan
     public TextBox Kutu { get; }
 
     /// <summary>Yazılan metin (boşsa "").</summary>
-    public string? Deger
-    {
-        get => Kutu.Text;
-        set => Kutu.Text = value ?? "";
-    }
+    public string? Deger => Kutu.Text;
 
     private void YerGuncelle() =>
         _yer.Visibility = Kutu.Text.Length == 0 && _yer.Text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
@@ -664,15 +617,13 @@ public class MetinAlani : Alan
 /// <summary>Sayı alanı: Türkçe sayı girişi ("1.234,5" ya da "1234.5"), Tr.SayiCoz ile çözülür.</summary>
 public class SayiAlani : Alan
 {
-    private static readonly NumberFormatInfo TrGiris = new() { NumberDecimalSeparator = ",", NegativeSign = "-" };
     private readonly int _ondalik;
 
     /// <summary>Sayı alanı; <paramref name="ondalik"/> gösterilen ondalık basamak sayısıdır.</summary>
     public SayiAlani(string etiket, decimal? deger, int ondalik = 0, bool zorunlu = false) : base(etiket, zorunlu)
     {
         _ondalik = Math.Clamp(ondalik, 0, 10);
-        Kutu = new TextBox { TextAlignment = TextAlignment.Right };
-        KutuGorunumu(Kutu);
+        Kutu = Parcalar.Kutu(new TextBox { TextAlignment = TextAlignment.Right });
         Kutu.PreviewTextInput += (_, e) => e.Handled = !e.Text.All(c => char.IsDigit(c) || c is ',' or '.' or '-' or ' ');
         Kutu.LostKeyboardFocus += (_, _) => { if (Deger is { } d) Deger = d; Isaretle(); };
         Kutu.TextChanged += (_, _) => Isaretle();
@@ -687,7 +638,7 @@ public class SayiAlani : Alan
     public decimal? Deger
     {
         get => Tr.SayiCoz(Kutu.Text);
-        set => Kutu.Text = value is { } d ? Math.Round(d, _ondalik, MidpointRounding.AwayFromZero).ToString("F" + _ondalik.ToString(CultureInfo.InvariantCulture), TrGiris) : "";
+        set => Kutu.Text = value is { } d ? Math.Round(d, _ondalik, MidpointRounding.AwayFromZero).ToString("F" + _ondalik.ToString(CultureInfo.InvariantCulture), AlanBicimi.TrGiris) : "";
     }
 
     /// <summary>Geçersiz girişte kutu kenarını kırmızı yapar.</summary>

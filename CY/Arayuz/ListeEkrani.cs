@@ -184,13 +184,14 @@ internal sealed class ListeEkrani : DockPanel
     private ListeSatiri Satir(Kayit k, Func<Kayit, Uygulama, string?>? renk, Dictionary<(string, long), string> onbellek)
     {
         var n = _sutunlar.Count;
-        var s = new ListeSatiri(k, new string[n], new Brush?[n], new Brush?[n], Parcalar.SatirZemini(renk?.Invoke(k, _app)));
+        var s = new ListeSatiri(k, new string[n], new Brush?[n], new Brush?[n], renk?.Invoke(k, _app) is { } r ? Tema.AcikRenk(r) : Brushes.Transparent);
         for (int i = 0; i < n; i++)
         {
             var alan = _sutunlar[i];
             s.Metinler[i] = AlanBicimi.Goster(_app, _tablo, alan, k[alan], onbellek);
-            if (_tanim.Alanlar.GetValueOrDefault(alan) is { Tur: "secim" } a && s.Metinler[i].Length > 0)
-                (s.Zeminler[i], s.Yazilar[i]) = Parcalar.RozetRenk(a.Secenekler.GetValueOrDefault(k.Metin(alan))?.Renk);
+            if (_tanim.Alanlar.GetValueOrDefault(alan) is not { Tur: "secim" } a || s.Metinler[i].Length == 0) continue;
+            var rozet = a.Secenekler.GetValueOrDefault(k.Metin(alan))?.Renk;
+            (s.Zeminler[i], s.Yazilar[i]) = (Tema.AcikRenk(rozet), Tema.KoyuRenk(rozet));
         }
         s.Arama = Tr.TrKucuk(string.Join(" ", s.Metinler));
         return s;

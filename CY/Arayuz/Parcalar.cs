@@ -7,7 +7,7 @@ using System.Windows.Threading;
 
 namespace CY.Arayuz;
 
-/// <summary>Pencerelerin ortak parçaları: ekran başlığı, etiketli giriş, giriş kutusu, ızgara görünümü, simge ve renkler.</summary>
+/// <summary>Pencerelerin ortak parçaları: ekran başlığı, etiketli giriş, giriş kutusu ve ızgara görünümü.</summary>
 internal static class Parcalar
 {
     /// <summary>Ekran başlığı: büyük başlık, soluk alt başlık, sağda eylem düğmeleri.</summary>
@@ -117,48 +117,6 @@ internal static class Parcalar
         ic.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
         kok.AppendChild(ic);
         return new ControlTemplate(typeof(DataGridCell)) { VisualTree = kok };
-    }
-
-    /// <summary>Simge adının karakteri (Tema.Simge), uygun yazı tipiyle.</summary>
-    internal static TextBlock Simge(string ad, double boyut)
-    {
-        var k = Tema.Simge(ad);
-        return new TextBlock
-        {
-            Text = k, FontSize = boyut, VerticalAlignment = VerticalAlignment.Center, TextAlignment = TextAlignment.Center,
-            FontFamily = new FontFamily(k.Length == 1 && k[0] >= '\uE000' && k[0] <= '\uF8FF' ? "Segoe MDL2 Assets" : "Segoe UI Emoji, Segoe UI Symbol, Segoe UI"),
-        };
-    }
-
-    /// <summary>Liste satırının açık zemini: gri, kirmizi, sari, mavi (ve yesil, turuncu); diğerleri saydam.</summary>
-    internal static Brush SatirZemini(string? renk) => renk switch
-    {
-        "gri" => Donmus(0xF3, 0xF4, 0xF6),
-        "kirmizi" => Donmus(0xFE, 0xE2, 0xE2),
-        "sari" => Donmus(0xFE, 0xF9, 0xC3),
-        "mavi" => Donmus(0xDB, 0xEA, 0xFE),
-        "yesil" => Donmus(0xDC, 0xFC, 0xE7),
-        "turuncu" => Donmus(0xFF, 0xED, 0xD5),
-        _ => Brushes.Transparent,
-    };
-
-    /// <summary>Seçenek rozetinin (açık zemin, koyu yazı) renkleri.</summary>
-    internal static (Brush Zemin, Brush Yazi) RozetRenk(string? renk) => renk switch
-    {
-        "kirmizi" => (Donmus(0xFE, 0xE2, 0xE2), Donmus(0xB9, 0x1C, 0x1C)),
-        "sari" => (Donmus(0xFE, 0xF9, 0xC3), Donmus(0xA1, 0x62, 0x07)),
-        "yesil" => (Donmus(0xDC, 0xFC, 0xE7), Donmus(0x15, 0x80, 0x3D)),
-        "mavi" => (Donmus(0xDB, 0xEA, 0xFE), Donmus(0x1D, 0x4E, 0xD8)),
-        "turuncu" => (Donmus(0xFF, 0xED, 0xD5), Donmus(0xC2, 0x41, 0x0C)),
-        "mor" => (Donmus(0xF3, 0xE8, 0xFF), Donmus(0x7E, 0x22, 0xCE)),
-        _ => (Donmus(0xF3, 0xF4, 0xF6), Donmus(0x4B, 0x55, 0x63)),
-    };
-
-    private static SolidColorBrush Donmus(byte r, byte g, byte b)
-    {
-        var f = new SolidColorBrush(Color.FromRgb(r, g, b));
-        f.Freeze();
-        return f;
     }
 
     /// <summary>Arayüz öğesi olmayan bir sayfa/pano sonucunu gösterilebilir öğeye çevirir.</summary>

@@ -140,16 +140,13 @@ public static class Tema
         "harita" => "\uE707",
         "yenile" => "\uE72C",
         "uyari" => "\uE7BA",
+        "hata" => "\uE783",
         "hesap" => "\uE8EF",
         "kullanicilar" => "\uE716",
-        "kullanici" => "\uE77B",
         "ayarlar" => "\uE713",
-        "ev" or "pano" => "\uE80F",
+        "pano" => "\uE80F",
         "sil" => "\uE74D",
-        "duzenle" => "\uE70F",
-        "kapat" => "\uE711",
         "bilgi" => "\uE946",
-        "takvim" => "\uE787",
         "kitap" => "\uE8F1",
         "cikis" => "\uE7E8",
         // Segoe UI Emoji / Symbol (MDL2'de karşılığı olmayanlar)
@@ -170,7 +167,6 @@ public static class Tema
         "terazi" => "\u2696",
         "fis" => "\U0001F9FE",
         "gelen" => "\U0001F4E5",
-        "pasta" => "\U0001F382",
         _ => "\u2022",
     };
 
@@ -182,31 +178,25 @@ public static class Tema
 
     // ------------------------------------------------------------------ renkler
 
-    /// <summary>Renk adı (gri, kirmizi, sari, yesil, mavi, turuncu, mor ya da "#rrggbb")
-    /// → koyu ton fırça. Bilinmeyen ad gri.</summary>
+    /// <summary>Renk adı (gri, kirmizi, sari, yesil, mavi, turuncu, mor) → koyu ton fırça. Başka ad (ya da null) gri.</summary>
     public static Brush Renk(string ad) => Donmus(Ton(ad).Ana);
 
     /// <summary>Renk adının açık (zemin) tonu.</summary>
-    internal static Brush AcikRenk(string ad) => Donmus(Ton(ad).Acik);
+    internal static Brush AcikRenk(string? ad) => Donmus(Ton(ad).Acik);
 
     /// <summary>Renk adının açık zemin üstünde okunan koyu yazı tonu.</summary>
-    internal static Brush KoyuRenk(string ad) => Donmus(Ton(ad).Koyu);
+    internal static Brush KoyuRenk(string? ad) => Donmus(Ton(ad).Koyu);
 
-    private static (Color Ana, Color Koyu, Color Acik) Ton(string? ad)
+    private static (Color Ana, Color Koyu, Color Acik) Ton(string? ad) => ad switch
     {
-        switch ((ad ?? "").Trim().ToLowerInvariant())
-        {
-            case "kirmizi": return (Hex("#dc2626"), Hex("#b91c1c"), Hex("#fee2e2"));
-            case "sari": return (Hex("#ca8a04"), Hex("#a16207"), Hex("#fef9c3"));
-            case "yesil": return (Hex("#16a34a"), Hex("#15803d"), Hex("#dcfce7"));
-            case "mavi": return (Hex("#2563eb"), Hex("#1d4ed8"), Hex("#dbeafe"));
-            case "turuncu": return (Hex("#ea580c"), Hex("#c2410c"), Hex("#ffedd5"));
-            case "mor": return (Hex("#9333ea"), Hex("#7e22ce"), Hex("#f3e8ff"));
-            case "gri": case "": return (Hex("#6b7280"), Hex("#4b5563"), Hex("#f3f4f6"));
-        }
-        if (RenkCoz(ad!) is { } c) return (c, Karistir(c, Colors.Black, 0.2), Karistir(c, Colors.White, 0.85));
-        return (Hex("#6b7280"), Hex("#4b5563"), Hex("#f3f4f6"));
-    }
+        "kirmizi" => (Hex("#dc2626"), Hex("#b91c1c"), Hex("#fee2e2")),
+        "sari" => (Hex("#ca8a04"), Hex("#a16207"), Hex("#fef9c3")),
+        "yesil" => (Hex("#16a34a"), Hex("#15803d"), Hex("#dcfce7")),
+        "mavi" => (Hex("#2563eb"), Hex("#1d4ed8"), Hex("#dbeafe")),
+        "turuncu" => (Hex("#ea580c"), Hex("#c2410c"), Hex("#ffedd5")),
+        "mor" => (Hex("#9333ea"), Hex("#7e22ce"), Hex("#f3e8ff")),
+        _ => (Hex("#6b7280"), Hex("#4b5563"), Hex("#f3f4f6")),
+    };
 
     /// <summary>"#rrggbb" (ya da "#aarrggbb") çözümü; geçersizse null.</summary>
     private static Color? RenkCoz(string? metin)

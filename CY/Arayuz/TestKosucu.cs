@@ -28,7 +28,7 @@ public static class TestKosucu
             }
             finally
             {
-                foreach (var ek in new[] { "", "-wal", "-shm" }) File.Delete(dosya + ek);
+                FirmaDosyalari.DosyaSil(dosya);
             }
         }
         Console.WriteLine(gecen + " passed, " + kalan + " failed");

@@ -179,12 +179,14 @@ public static class Ui
     {
         var (zemin, vurgu, simge) = tur switch
         {
-            "hata" => ("DangerLightBrush", "DangerBrush", "\uE783"),
-            "bilgi" => ("InfoLightBrush", "InfoBrush", "\uE946"),
-            "basari" => ("OkLightBrush", "OkBrush", "\uE73E"),
-            _ => ("WarnLightBrush", "WarnBrush", "\uE7BA"),
+            "hata" => ("DangerLightBrush", "DangerBrush", "hata"),
+            "bilgi" => ("InfoLightBrush", "InfoBrush", "bilgi"),
+            "basari" => ("OkLightBrush", "OkBrush", "onay"),
+            _ => ("WarnLightBrush", "WarnBrush", "uyari"),
         };
-        var s = new TextBlock { Text = simge, FontFamily = new FontFamily("Segoe MDL2 Assets"), FontSize = 14, Margin = new Thickness(0, 1, 10, 0) };
+        var s = SimgeYazisi(simge, 14, null);
+        s.Margin = new Thickness(0, 1, 10, 0);
+        s.VerticalAlignment = VerticalAlignment.Top;
         s.SetResourceReference(TextBlock.ForegroundProperty, vurgu);
         var t = Yazi(mesaj, boyut: 13, sar: true);
         var dp = new DockPanel { LastChildFill = true };
@@ -402,19 +404,22 @@ public static class Ui
         return g;
     }
 
-    /// <summary>Tarih alanı.</summary>
+    /// <summary>Etiketsiz tarih alanı. Çağıranlar <paramref name="etiket"/>, <paramref name="ipucu"/> ve
+    /// <paramref name="degisti"/> için null, <paramref name="zorunlu"/> için false verir; bunlar kullanılmaz.</summary>
     public static TarihAlani Tarih(string? etiket = null, DateTime? deger = null, bool zorunlu = false, string? ipucu = null, Action<DateTime?>? degisti = null) =>
-        new(etiket, deger, zorunlu, ipucu, degisti);
+        new(deger);
 
-    /// <summary>Seçim alanı (değer → etiket çiftleri); <paramref name="bosEtiket"/> verilirse başta boş öğe.</summary>
+    /// <summary>Seçim alanı (değer → etiket çiftleri); <paramref name="bosEtiket"/> verilirse başta boş öğe.
+    /// <paramref name="ipucu"/>, <paramref name="hata"/> ve <paramref name="degisti"/> kullanılmaz (çağıranlar null verir).</summary>
     public static SecimAlani Secim(string? etiket, IEnumerable<KeyValuePair<string, string>> ogeler, string? secili = null, string? bosEtiket = null,
         bool zorunlu = false, string? ipucu = null, string? hata = null, Action<string?>? degisti = null) =>
-        new(etiket, ogeler.Select(x => new SecimOgesi(x.Key, x.Value)), secili, bosEtiket, zorunlu, ipucu, hata, degisti);
+        new(etiket, ogeler.Select(x => new SecimOgesi(x.Key, x.Value)), secili, bosEtiket, zorunlu);
 
-    /// <summary>Seçim alanı (<see cref="SecimOgesi"/> öğeleri); <paramref name="bosEtiket"/> verilirse başta boş öğe.</summary>
+    /// <summary>Seçim alanı (<see cref="SecimOgesi"/> öğeleri); <paramref name="bosEtiket"/> verilirse başta boş öğe.
+    /// <paramref name="ipucu"/>, <paramref name="hata"/> ve <paramref name="degisti"/> kullanılmaz (çağıranlar null verir).</summary>
     public static SecimAlani Secim(string? etiket, IEnumerable<SecimOgesi> ogeler, string? secili = null, string? bosEtiket = null,
         bool zorunlu = false, string? ipucu = null, string? hata = null, Action<string?>? degisti = null) =>
-        new(etiket, ogeler, secili, bosEtiket, zorunlu, ipucu, hata, degisti);
+        new(etiket, ogeler, secili, bosEtiket, zorunlu);
 
     /// <summary>Metin alanı; <paramref name="yer"/> boşken görünen yer tutucu.</summary>
     public static MetinAlani Metin(string? etiket = null, string? deger = null, string? yer = null, bool zorunlu = false) =>
@@ -489,7 +494,7 @@ public static class Ui
         var k = Tema.Simge(simge);
         var t = new TextBlock
         {
-            Text = k, FontFamily = new FontFamily(Tema.SimgeYaziTipi(k)), FontSize = boyut,
+            Text = k, FontFamily = new FontFamily(Tema.SimgeYaziTipi(k)), FontSize = boyut, TextAlignment = TextAlignment.Center,
             HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
         };
         if (renk is not null) t.Foreground = renk;

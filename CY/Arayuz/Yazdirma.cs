@@ -69,7 +69,7 @@ internal static class AlanBicimi
 {
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
     /// <summary>Düzenleme kutularında Türkçe ondalık ayırıcı (binliksiz).</summary>
-    private static readonly NumberFormatInfo TrGiris = new() { NumberDecimalSeparator = ",", NegativeSign = "-" };
+    internal static readonly NumberFormatInfo TrGiris = new() { NumberDecimalSeparator = ",", NegativeSign = "-" };
     private static readonly string[] TarihGirisleri = ["yyyy-MM-dd", "dd.MM.yyyy", "d.M.yyyy"];
     private static readonly string[] TarihSaatGirisleri =
         ["yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd HH:mm", "yyyy-MM-dd H:mm", "dd.MM.yyyy HH:mm", "d.M.yyyy H:mm", "yyyy-MM-dd"];

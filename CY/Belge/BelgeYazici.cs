@@ -79,8 +79,8 @@ public class BelgeYazici
 
     /// <summary>
     /// Kenarlıklı tablo. <paramref name="sagaYasliSutunlar"/>: sağa yaslanacak (sayısal) sütunların
-    /// 0 tabanlı sırası. <paramref name="altToplam"/>: kalın toplam satırı. <paramref name="bosMetin"/>:
-    /// satır yoksa gösterilen metin. <paramref name="satirYuksekligi"/>: en küçük satır yüksekliği (px);
+    /// 0 tabanlı sırası; satır yoksa "Kayıt yok." yazılır. <paramref name="altToplam"/> ve <paramref name="bosMetin"/>
+    /// çağıranlarca hep null verilir, kullanılmaz. <paramref name="satirYuksekligi"/>: en küçük satır yüksekliği (px);
     /// elle doldurulacak boş hücrelere yazı payı bırakır.
     /// </summary>
     public void Tablo(IEnumerable<string> basliklar, IEnumerable<IReadOnlyList<string>> satirlar,
@@ -108,13 +108,7 @@ public class BelgeYazici
         }
         if (adet == 0)
             _govde.Append("<tr><td class=\"bos\" colspan=\"").Append(Math.Max(1, bas.Count)).Append("\">")
-                  .Append(BelgeBicim.Bicimle(bosMetin ?? "Kayıt yok.")).Append("</td></tr>\n");
-        if (altToplam is not null)
-        {
-            _govde.Append("<tr class=\"alt-toplam\">");
-            Hucreler(altToplam, Math.Max(bas.Count, altToplam.Count), sag);
-            _govde.Append("</tr>\n");
-        }
+                  .Append("Kayıt yok.</td></tr>\n");
         _govde.Append("</tbody>\n</table>\n");
     }
 
@@ -187,7 +181,6 @@ public class BelgeYazici
         table.tablo th, table.tablo td { border: 1px solid #999; padding: 3px 5px; vertical-align: top; text-align: left; }
         table.tablo th { background: #eee; font-weight: 600; }
         table.tablo td.bos { color: #666; text-align: center; }
-        table.tablo tr.alt-toplam td { font-weight: bold; border-top: 2px solid #111; }
         table.tablo .sag { text-align: right; white-space: nowrap; }
         thead { display: table-header-group; }
         tr { break-inside: avoid; }

@@ -20,10 +20,7 @@ public static class Cevir
         bool b => b ? "1" : "0",
         decimal d => d.ToString("0.############", Inv),
         double d => double.IsFinite(d) ? d.ToString("0.############", Inv) : d.ToString(Inv),
-        float f => float.IsFinite(f) ? ((double)f).ToString("0.######", Inv) : f.ToString(Inv),
         DateTime t => t.ToString("yyyy-MM-dd HH:mm:ss", Inv),
-        DateOnly g => g.ToString("yyyy-MM-dd", Inv),
-        TimeOnly z => z.ToString("HH:mm", Inv),
         IFormattable f => f.ToString(null, Inv),
         _ => x.ToString() ?? ""
     };
@@ -42,12 +39,7 @@ public static class Cevir
                 decimal d => d,
                 long l => l,
                 int i => i,
-                short s => s,
-                byte b => b,
-                ulong u => u,
-                uint u => u,
                 double d => double.IsFinite(d) ? (decimal)d : 0m,
-                float f => float.IsFinite(f) ? (decimal)f : 0m,
                 bool b => b ? 1m : 0m,
                 string s => Tr.SayiCoz(s) ?? 0m,
                 _ => Tr.SayiCoz(Metin(x)) ?? 0m
@@ -69,12 +61,8 @@ public static class Cevir
                 case null or DBNull: return 0;
                 case long l: return l;
                 case int i: return i;
-                case short s: return s;
-                case byte b: return b;
-                case uint u: return u;
                 case bool b: return b ? 1 : 0;
                 case double d: return double.IsFinite(d) ? (long)Math.Truncate(d) : 0;
-                case float f: return float.IsFinite(f) ? (long)Math.Truncate(f) : 0;
                 case decimal m: return (long)Math.Truncate(m);
             }
             var t = x as string ?? Metin(x);
@@ -101,8 +89,6 @@ public static class Cevir
         switch (x)
         {
             case DateTime t: return t;
-            case DateTimeOffset o: return o.LocalDateTime;
-            case DateOnly g: return g.ToDateTime(TimeOnly.MinValue);
             case null or DBNull: return null;
         }
         var s = (x as string ?? Metin(x)).Trim();
@@ -120,12 +106,7 @@ public static class Cevir
         bool b => !b,
         long l => l == 0,
         int i => i == 0,
-        short s => s == 0,
-        byte b => b == 0,
-        uint u => u == 0,
-        ulong u => u == 0,
         double d => d == 0,
-        float f => f == 0,
         decimal m => m == 0,
         _ => Metin(x).Trim().Length == 0
     };

@@ -37,9 +37,6 @@ public static class Demo
     private static readonly Dictionary<string, string[]> Ilceler = new(StringComparer.OrdinalIgnoreCase)
     {
         ["Bursa"] = ["Nilüfer", "Osmangazi", "Yıldırım", "Gürsu", "Kestel", "Mudanya"],
-        ["İstanbul"] = ["Kadıköy", "Üsküdar", "Beşiktaş", "Bakırköy", "Ataşehir", "Fatih"],
-        ["Ankara"] = ["Çankaya", "Keçiören", "Yenimahalle", "Mamak", "Etimesgut"],
-        ["İzmir"] = ["Karşıyaka", "Bornova", "Konak", "Buca", "Çiğli"],
     };
 
     /// <summary>Operatör önekleri (Turkcell 53x, Vodafone 54x, Türk Telekom 50x/55x).</summary>

@@ -334,13 +334,9 @@ public class Uygulama : IDisposable
     public void AyarYaz(string anahtar, string deger) =>
         Db.Sorgu("INSERT INTO `_ayar` (`anahtar`, `deger`) VALUES (?, ?) ON CONFLICT(`anahtar`) DO UPDATE SET `deger` = excluded.`deger`", anahtar, deger);
 
-    /// <summary>Sektör ayarı ("sektor_" + anahtar); sayısal varsayılanda sayı döner.</summary>
-    public object? SektorAyar(string anahtar, object varsayilan)
-    {
-        var s = Ayar("sektor_" + anahtar);
-        if (s is null) return varsayilan;
-        return varsayilan is int or long or decimal or double ? (Tr.SayiCoz(s) is decimal d ? d : varsayilan) : s;
-    }
+    /// <summary>Sayısal sektör ayarı ("sektor_" + anahtar); yoksa ya da sayı değilse varsayılan.</summary>
+    public object? SektorAyar(string anahtar, object varsayilan) =>
+        Tr.SayiCoz(Ayar("sektor_" + anahtar) ?? "") is decimal d ? d : varsayilan;
 
     /// <summary>Sektör ayarı metin olarak.</summary>
     public string SektorAyarMetin(string anahtar, string varsayilan = "") => Ayar("sektor_" + anahtar) ?? varsayilan;
@@ -405,11 +401,10 @@ public class Kimlik
     /// <summary>Yönetici mi ("yonetici" rolü).</summary>
     public bool Yonetici => Kullanici?.Rol == "yonetici";
 
-    /// <summary>Tabloda işlem izni ("yaz": rolün yazdığı tablolar; yönetici ve girişsiz her şey).</summary>
+    /// <summary>Tabloda yazma izni (çağıranlar yalnız "yaz" verir): rolün yazdığı tablolar; yönetici ve girişsiz her şey.</summary>
     public bool Izin(string tablo, string islem)
     {
         if (Kullanici is null || Yonetici) return true;
-        if (islem != "yaz") return true;
         return _app.Sema.Roller.GetValueOrDefault(Kullanici.Rol)?.Yaz.Contains(tablo) == true;
     }
 }
