@@ -264,7 +264,7 @@ public static partial class Fr
         foreach (var (d, b0) in kalemler)
         {
             var b = b0;
-            if (odeme > 0) { var k = Math.Min(odeme, b); b -= k; odeme -= k; }
+            if (odeme > 0 && b > 0) { var k = Math.Min(odeme, b); b -= k; odeme -= k; }
             // Remainders of half a kuruş or less are treated as paid.
             if (b <= 0.004m) continue;
             var gun = Tr.GunFarki(d, bugun);

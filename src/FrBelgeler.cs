@@ -14,7 +14,7 @@ public static class FrBelgeler
         // customer fields instead of failing.
         var m = app.Bul("musteri", t.Tam("musteri_id")) ?? new Kayit();
         var kalemler = app.Kalemler("teslimat", t.Id).Select(k => (IReadOnlyList<string>)[
-            app.GorunumAdi("urun", k.Tam("urun_id")) + (k["parti_no"].Bos() ? "" : "\n" + k.Metin("parti_no")),
+            K(app.GorunumAdi("urun", k.Tam("urun_id"))) + (k["parti_no"].Bos() ? "" : "\n" + K(k.Metin("parti_no"))),
             k.Metin("siparis_adet"), k.Metin("teslim_adet"),
             k.Metin("iade_adet"), k.Metin("dusulen_iade"),
             "**" + k.Metin("net_adet") + "**",
@@ -75,7 +75,7 @@ public static class FrBelgeler
                 ? $"{recete.Metin("pisirme_sicakligi")} °C / {recete.Metin("pisirme_dk")} dk" : "—";
             rotalar.Add(["**" + K(urun.Metin("ad")) + "** " + urun["gramaj"].SayiKisa(4) + " g",
                          "**" + k.Metin("planlanan_adet") + "**", k.Metin("tepsi_sayisi"),
-                         k["hamur_kg"].SayiBicim(1), firin, k.Metin("parti_no"), " ", " "]);
+                         k["hamur_kg"].SayiBicim(1), firin, K(k.Metin("parti_no")), " ", " "]);
         }
         var ihtiyac = Fr.HammaddeIhtiyaci(app, kalemler);
 
@@ -123,6 +123,7 @@ public static class FrBelgeler
         // today's production date.
         var skt = Tr.TarihEkle(bugun, (int)Math.Max(0, u.Tam("raf_omru_gun")));
         var alerjen = Fr.AlerjenAdlari(u["alerjenler"]);
+        var eser = Fr.AlerjenAdlari(u["ek_alerjenler"]);
         var firma = app.Ayar("firma_adi") ?? "";
         var kayitNo = app.SektorAyarMetin("gida_kayit_no");
         var icindekiler = Fr.Metin(u["icindekiler"]);
@@ -140,8 +141,8 @@ public static class FrBelgeler
             {
                 k.Paragraf("**İçindekiler:** " + (icindekiler.Length > 0 ? Fr.IcindekilerBelge(icindekiler, u["alerjenler"]) : "—"));
                 k.Paragraf(alerjen.Length > 0
-                    ? "**Alerjen uyarısı: " + K(alerjen) + " içerir.**" + (u["ek_alerjenler"].Bos() ? "" : " Eser miktarda bulunabilir.")
-                    : "Alerjen içermez.");
+                    ? "**Alerjen uyarısı: " + K(alerjen) + " içerir.**" + (eser.Length == 0 ? "" : " Eser miktarda " + K(eser) + " bulunabilir.")
+                    : eser.Length > 0 ? "Eser miktarda " + K(eser) + " bulunabilir." : "Alerjen içermez.");
                 List<(string, string)> tanim =
                 [
                     ("Net miktar", u["gramaj"].SayiKisa(4) + " g"),
@@ -163,7 +164,7 @@ public static class FrBelgeler
         }));
         b.Kutu("Alerjen bilgisi (ambalajsız satış)",
         [
-            $"**{K(u.Metin("ad"))}:** " + K(alerjen.Length > 0 ? alerjen : "Bilinen alerjen yok")
+            $"**{K(u.Metin("ad"))}:** " + K(alerjen.Length > 0 ? alerjen : eser.Length > 0 ? "Eser miktarda " + eser : "Bilinen alerjen yok")
         ]);
     }
 

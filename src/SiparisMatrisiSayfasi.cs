@@ -237,8 +237,9 @@ public static class SiparisMatrisiSayfasi
         List<Kayit> urunler, List<List<TextBox>> kutular, string tarih, bool kesimGecti)
     {
         // The permission and cut-off check is repeated at save time because the button closure was
-        // built when the page was drawn, and the cut-off flag passed in is the one computed then.
-        if (!app.Kimlik.Izin("siparis", "yaz") || (kesimGecti && !Fr.Rolde(app, "uretim")))
+        // built when the page was drawn; the cut-off flag passed in is the one computed then, so the
+        // clock is compared with the cut-off again.
+        if (!app.Kimlik.Izin("siparis", "yaz") || ((kesimGecti || Saat.Simdi > Fr.KesimZamani(app, tarih)) && !Fr.Rolde(app, "uretim")))
         { app.Bildir("hata", "Kesim saati geçti ya da sipariş yazma yetkiniz yok; değişikliği üretim şefi ya da yönetici yapabilir."); return; }
         int degisen = 0;
         var hatalar = new List<string>();

@@ -328,7 +328,7 @@ public static class SoforEkraniSayfasi
         yigin.Children.Add(Ui.Ipucu("İade politikası: " + iadeNot + ". Fiyat ve iskonto müşteri kartından otomatik uygulanır."));
         if (teslimYazar) yigin.Children.Add(Ui.Buton(teslimler.ContainsKey(mid) ? "Teslimi güncelle" : "Teslimi kaydet", "ana", "kaydet", () =>
         {
-            if (!app.Kimlik.Izin("teslimat", "yaz"))
+            if (!app.Kimlik.Izin("teslimat", "yaz") || app.Bul("sefer", sid)?.Metin("durum") is "sofor_kapatti" or "onaylandi")
             {
                 app.Bildir("hata", "Bu işlem için yetkiniz yok ya da sefer kapanmış.");
                 return;
@@ -385,7 +385,7 @@ public static class SoforEkraniSayfasi
             }, "nakit");
             var kaydet = Ui.Buton("Tahsilatı kaydet", "ana", "para", () =>
             {
-                if (!app.Kimlik.Izin("tahsilat", "yaz")) { app.Bildir("hata", "Bu işlem için yetkiniz yok ya da sefer kapanmış."); return; }
+                if (!app.Kimlik.Izin("tahsilat", "yaz") || app.Bul("sefer", sid)?.Metin("durum") is "sofor_kapatti" or "onaylandi") { app.Bildir("hata", "Bu işlem için yetkiniz yok ya da sefer kapanmış."); return; }
                 // An empty amount is saved as 0.
                 var t = tutar.Deger ?? 0;
                 var veri = new Kayit { ["musteri_id"] = Cevir.Tam(musteriS.SeciliDeger), ["tutar"] = t,
@@ -458,7 +458,9 @@ public static class SoforEkraniSayfasi
 
             yigin.Children.Add(Ui.Buton("Gün sonunu kapat", "ana", "kilit", () =>
             {
-                if (!app.Kimlik.Izin("sefer", "yaz")) { app.Bildir("hata", "Bu işlem için yetkiniz yok ya da sefer kapanmış."); return; }
+                // The status is read fresh, as on loading, so a trip closed or approved in another
+                // session is not closed again.
+                if (!app.Kimlik.Izin("sefer", "yaz") || app.Bul("sefer", sid)?.Metin("durum") is "sofor_kapatti" or "onaylandi") { app.Bildir("hata", "Bu işlem için yetkiniz yok ya da sefer kapanmış."); return; }
                 // Loaded quantities are sent back unchanged; only the counted returns come from
                 // the inputs.
                 var satir = kalemler.Select(k => new Kayit { ["id"] = k.Id, ["urun_id"] = k["urun_id"], ["yuklenen_adet"] = k["yuklenen_adet"], ["donen_sayilan"] = FrGirdi.Deger(kutular[k.Id]) }).ToList();

@@ -89,5 +89,8 @@ public class IslerTestleri(DemoFirma demo) : IClassFixture<DemoFirma>
         Assert.Contains(Tr.ParaBicim(u["kg_fiyati"]) + " / kg", html);
         Assert.Contains(Fr.AlerjenAdlari(u["alerjenler"]).Split(", ")[0], html);
         Assert.Contains("<strong>", html);
+
+        var eser = App.Listele("urun", new Kosul { ["aktif"] = 1 }, "id ASC").First(x => !Cevir.Bos(x["ek_alerjenler"]));
+        Assert.Contains("Eser miktarda " + Fr.AlerjenAdlari(eser["ek_alerjenler"]) + " bulunabilir.", Yazdirma.Html(App, "urun", eser.Id, "urun-etiketi"));
     }
 }

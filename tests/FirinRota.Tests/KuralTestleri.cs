@@ -135,6 +135,17 @@ public class KuralTestleri
         Assert.Equal(100m, y.Kova["0-15"]);
         Assert.Equal(50m, y.VadesiGecen);
         Assert.Equal(0m, y.AlacakFazlasi);
+
+        // A delivery of returns only is a credit: it joins the payment pool once.
+        long iadeli = o.Musteri();
+        o.Teslimat(iadeli, Gun(-40), u, 10);
+        long alacak = o.Teslimat(iadeli, Gun(-30), u, 0, 5);
+        Assert.Equal(-50m, o.App.Bul("teslimat", alacak)!.Ondalik("genel_toplam"));
+        o.Teslimat(iadeli, Gun(-5), u, 10);
+        o.App.Kaydet("tahsilat", new Kayit { ["musteri_id"] = iadeli, ["tarih"] = Tr.Bugun(), ["tutar"] = 100, ["odeme_sekli"] = "nakit" });
+        y = Fr.Yaslandirma(o.App, o.App.Bul("musteri", iadeli)!, Tr.Bugun());
+        Assert.Equal(50m, y.Kova["0-15"]);
+        Assert.Equal(0m, y.AlacakFazlasi);
     }
 
     [Fact]
