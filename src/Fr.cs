@@ -12,11 +12,11 @@ using Veri = CY.Veri;
 /// üretim planı, özel sipariş, lot/SKT, bakiye, yaşlandırma.</summary>
 public static partial class Fr
 {
-    private static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
+    private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
     // ---- sistem sabitleri (ayarda değişmez) ----
     /// <summary>Alerjen kodu → görünen ad (14 ana başlık; sırası = depolama sırası).</summary>
-    public static readonly IReadOnlyDictionary<string, string> Alerjen = new System.Collections.Generic.OrderedDictionary<string, string>
+    public static readonly IReadOnlyDictionary<string, string> Alerjen = new OrderedDictionary<string, string>
     {
         ["gluten"]        = "Gluten içeren tahıllar",
         ["kabuklular"]    = "Kabuklular",
@@ -36,7 +36,7 @@ public static partial class Fr
 
     /// <summary>Alerjen koduna karşılık gelen malzeme kelimeleri (kök eşleşmesi); içindekiler metninde
     /// kaydedilmiş alerjenlerin kelimeleri vurgulanır.</summary>
-    public static readonly IReadOnlyDictionary<string, string[]> AlerjenKelime = new System.Collections.Generic.Dictionary<string, string[]>
+    public static readonly IReadOnlyDictionary<string, string[]> AlerjenKelime = new Dictionary<string, string[]>
     {
         ["gluten"]      = new[] { "buğday", "un", "irmik", "arpa", "çavdar", "yulaf", "gluten", "kepek", "galeta", "bulgur" },
         ["kabuklular"]  = new[] { "karides", "yengeç", "ıstakoz" },
@@ -59,7 +59,7 @@ public static partial class Fr
     {
         [1] = "pzt", [2] = "sal", [3] = "car", [4] = "per", [5] = "cum", [6] = "cmt", [7] = "paz",
     };
-    public static readonly IReadOnlyDictionary<string, string> GunAd = new System.Collections.Generic.OrderedDictionary<string, string>
+    public static readonly IReadOnlyDictionary<string, string> GunAd = new OrderedDictionary<string, string>
     {
         ["pzt"] = "Pzt", ["sal"] = "Sal", ["car"] = "Çar", ["per"] = "Per",
         ["cum"] = "Cum", ["cmt"] = "Cmt", ["paz"] = "Paz",
@@ -69,12 +69,12 @@ public static partial class Fr
     /// <summary>Teslimat durumu: bakiyeye sayılanlar (kismi = kısmi teslim).</summary>
     public static readonly string[] TeslimSayilan = { "teslim_edildi", "kismi" };
     /// <summary>Özel gün katsayı anahtarı → görünen ad.</summary>
-    public static readonly IReadOnlyDictionary<string, string> OzelGun = new System.Collections.Generic.OrderedDictionary<string, string>
+    public static readonly IReadOnlyDictionary<string, string> OzelGun = new OrderedDictionary<string, string>
     {
         ["normal"] = "Normal gün", ["arife"] = "Arife", ["bayram"] = "Bayram",
         ["resmi_tatil"] = "Resmî tatil", ["ramazan"] = "Ramazan",
     };
-    public static readonly IReadOnlyDictionary<string, string> Vardiya = new System.Collections.Generic.OrderedDictionary<string, string>
+    public static readonly IReadOnlyDictionary<string, string> Vardiya = new OrderedDictionary<string, string>
     {
         ["gece"] = "Gece", ["sabah"] = "Sabah", ["oglen"] = "Öğlen", ["aksam"] = "Akşam",
     };
@@ -249,14 +249,14 @@ public static partial class Fr
     {
         long mid = m.Id;
         var kalemler = new List<(string D, decimal B)>();
-        var acil = m.Ondalik("acilis_bakiyesi");
-        if (acil > 0) kalemler.Add((Gun(m["olusturma"]), acil));
+        var acilis = m.Ondalik("acilis_bakiyesi");
+        if (acilis > 0) kalemler.Add((Gun(m["olusturma"]), acilis));
         foreach (var t in app.Db.Satirlar("SELECT `tarih`, `genel_toplam` FROM `teslimat` WHERE `musteri_id` = ? AND `durum` IN ('teslim_edildi','kismi') ORDER BY `tarih`, `id`", mid))
             kalemler.Add((Gun(t["tarih"]), t.Ondalik("genel_toplam")));
         var odeme = app.Db.DegerOndalik("SELECT COALESCE(SUM(`tutar`),0) FROM `tahsilat` WHERE `musteri_id` = ? AND COALESCE(`iptal`,0) = 0", mid);
         // A negative opening balance and negative delivery items count as credit. Payments are
         // spread over positive items in date order, oldest first.
-        if (acil < 0) odeme += -acil;
+        if (acilis < 0) odeme += -acilis;
         foreach (var (_, b) in kalemler) if (b < 0) odeme += -b;
         var r = new Yaslandirmasi();
         decimal gec = 0m;
@@ -299,7 +299,7 @@ public static partial class Fr
         // An empty id list gives no result, which avoids an empty IN () clause.
         if (musteriIds != null && musteriIds.Count == 0) return r;
         var kod = GunKodu(tarih);
-        bool tatilRow = Tatiller(app).Contains(tarih);
+        bool tatilGunu = Tatiller(app).Contains(tarih);
         string filtre = musteriIds != null ? " AND s.`musteri_id` IN (" + string.Join(",", musteriIds) + ")" : "";
 
         foreach (var h in app.Db.Satirlar(
@@ -314,7 +314,7 @@ public static partial class Fr
             g.SabitVar = true;
             // Standing lines marked to stop on holidays give 0 on listed holiday dates. The
             // customer still counts as having a standing order.
-            long sadet = (tatilRow && h.Tam("tatilde_dur") == 1) ? 0 : h.Tam("adet");
+            long sadet = (tatilGunu && h.Tam("tatilde_dur") == 1) ? 0 : h.Tam("adet");
             var uid = h.Tam("urun_id");
             g.Sabit[uid] = g.Sabit.GetValueOrDefault(uid) + sadet;
         }
@@ -355,20 +355,20 @@ public static partial class Fr
     /// <summary>Tarihin ürün başına talebi (günlük + sabit siparişler ve iptal olmayan özel siparişler).</summary>
     public static Dictionary<long, Talep> TalepHesapla(Veri.Uygulama app, string tarih)
     {
-        var T = new Dictionary<long, Talep>();
+        var talepler = new Dictionary<long, Talep>();
         foreach (var g in GununSiparisleri(app, tarih).Values)
-            foreach (var (x, a) in g.Adet) { var t = T.GetValueOrDefault(x) ?? (T[x] = new Talep()); if (g.Kaynak == "gunluk") t.Siparis += a; else t.Sabit += a; }
+            foreach (var (x, a) in g.Adet) { var t = talepler.GetValueOrDefault(x) ?? (talepler[x] = new Talep()); if (g.Kaynak == "gunluk") t.Siparis += a; else t.Sabit += a; }
         foreach (var h in app.Db.Satirlar("SELECT `urun_id`, SUM(`adet`) AS a FROM `ozel_siparis` WHERE `teslim_tarihi` = ? AND `urun_id` IS NOT NULL AND `durum` <> 'iptal' GROUP BY `urun_id`", tarih))
-        { var uid = h.Tam("urun_id"); var t = T.GetValueOrDefault(uid) ?? (T[uid] = new Talep()); t.Ozel = h.Tam("a"); }
-        return T;
+        { var uid = h.Tam("urun_id"); var t = talepler.GetValueOrDefault(uid) ?? (talepler[uid] = new Talep()); t.Ozel = h.Tam("a"); }
+        return talepler;
     }
 
     /// <summary>Teslim tarihi için sipariş kesim zamanı: bir önceki günün kesim saati (varsayılan 22:00).</summary>
     public static DateTime KesimZamani(Veri.Uygulama app, string tarih)
     {
-        var m = System.Text.RegularExpressions.Regex.Match(app.SektorAyarMetin("kesim_saati", "22:00"), @"^(\d{1,2}):(\d{2})");
+        var m = Regex.Match(app.SektorAyarMetin("kesim_saati", "22:00"), @"^(\d{1,2}):(\d{2})");
         // A malformed setting falls back to 22:00.
-        if (!m.Success) m = System.Text.RegularExpressions.Regex.Match("22:00", @"^(\d{1,2}):(\d{2})");
+        if (!m.Success) m = Regex.Match("22:00", @"^(\d{1,2}):(\d{2})");
         var d = TarihNesne(Tr.TarihEkle(tarih, -1, "day"));
         // The cutoff for delivery on 27 May is the evening before: 26 May at 22:00.
         return d.AddHours(int.Parse(m.Groups[1].Value, Inv)).AddMinutes(int.Parse(m.Groups[2].Value, Inv));
@@ -401,8 +401,8 @@ public static partial class Fr
             if (!sm.TryGetValue(uid, out var pu)) sm[uid] = pu = new List<(string, long, long)>();
             pu.Add((Gun(row["tarih"]), row.Tam("te"), row.Tam("ia")));
         }
-        var hedefG = Tr.IsoGun(TarihNesne(tarih));
-        var guc = (double)app.SektorAyarOndalik("guvenlik_payi", 5m);
+        var hedefGun = Tr.IsoGun(TarihNesne(tarih));
+        var guvenlikPayi = (double)app.SektorAyarOndalik("guvenlik_payi", 5m);
         foreach (var (mid, sm) in puan)
             foreach (var (uid, pu) in sm)
             {
@@ -413,7 +413,7 @@ public static partial class Fr
                     // A point is the target weekday with positive delivery and a following
                     // delivery within 3 days. That following delivery's returns are taken as this
                     // one's unsold goods.
-                    if (Tr.IsoGun(TarihNesne(d)) != hedefG || t <= 0 || i + 1 >= pu.Count) continue;
+                    if (Tr.IsoGun(TarihNesne(d)) != hedefGun || t <= 0 || i + 1 >= pu.Count) continue;
                     if (Tr.GunFarki(d, pu[i + 1].Tarih) > 3) continue;
                     n.Add((t, pu[i + 1].I));
                 }
@@ -427,7 +427,7 @@ public static partial class Fr
                 // 110 delivered, 10 returned, and a 5% buffer: (210−10)/2×1.05 = 105. It is never
                 // negative.
                 u[uid] = new Oneri(
-                    Math.Max(0L, (long)Math.Ceiling((double)(st - si) / n.Count * (1 + guc / 100.0))),
+                    Math.Max(0L, (long)Math.Ceiling((double)(st - si) / n.Count * (1 + guvenlikPayi / 100.0))),
                     st > 0 ? Yuvarla((double)si / st * 100.0, 1) : 0.0,
                     n.Count);
             }
@@ -500,24 +500,24 @@ public static partial class Fr
         // trip date.
         if (rol == "sofor") { t["sofor"] = KullaniciId(app); if (eski is null) t["tarih"] = Tr.Bugun(); }
         // Askıdaki müşteriye yönetici dışında yeni teslimat girilemez.
-        var cliA = Cevir.Bos(t["musteri_id"]) ? null : app.Db.Satir("SELECT * FROM `musteri` WHERE `id` = ?", t.Tam("musteri_id"));
-        if (cliA is not null && cliA.Metin("durum") == "askida" && !Yetkili(app) && eski is null)
+        var musteri = Cevir.Bos(t["musteri_id"]) ? null : app.Db.Satir("SELECT * FROM `musteri` WHERE `id` = ?", t.Tam("musteri_id"));
+        if (musteri is not null && musteri.Metin("durum") == "askida" && !Yetkili(app) && eski is null)
             throw new Veri.Hata("Müşteri borç nedeniyle askıda; teslim yalnızca yönetici onayıyla kaydedilebilir.");
         if (Cevir.Bos(t["teslim_zamani"])) t["teslim_zamani"] = Tr.Simdi();
         // Kredi limiti aşımı: kayıt yapılır, yalnızca bayrak işaretlenir.
         t["limit_asimi"] = 0;
-        if (cliA is not null && cliA.Ondalik("kredi_limiti") > 0)
+        if (musteri is not null && musteri.Ondalik("kredi_limiti") > 0)
         {
             // The old amount is subtracted first so an edit is not counted twice against the
             // limit.
             var oncekiTutar = eski is not null && TeslimSayilan.Contains(eski.Metin("durum")) ? eski.Ondalik("genel_toplam") : 0m;
-            var mevcutBakiye = MusteriBakiye(app, cliA.Id) - oncekiTutar;
+            var mevcutBakiye = MusteriBakiye(app, musteri.Id) - oncekiTutar;
             decimal yeniTutar = 0m;
             if (kalemler is not null) foreach (var k in kalemler)
-                yeniTutar += Math.Max(0L, k.Tam("teslim_adet") - k.Tam("iade_adet")) * (decimal)UrunFiyat(app, k.Tam("urun_id"));
+                yeniTutar += Math.Max(0L, k.Tam("teslim_adet") - k.Tam("iade_adet")) * UrunFiyat(app, k.Tam("urun_id"));
             else if (eski is not null) yeniTutar = eski.Ondalik("genel_toplam");
             // Going over the limit only sets the flag; the save goes ahead.
-            t["limit_asimi"] = (mevcutBakiye + yeniTutar > cliA.Ondalik("kredi_limiti")) ? 1 : 0;
+            t["limit_asimi"] = (mevcutBakiye + yeniTutar > musteri.Ondalik("kredi_limiti")) ? 1 : 0;
         }
         return t;
     }
