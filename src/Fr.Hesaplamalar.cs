@@ -10,7 +10,7 @@ using Veri = CY.Veri;
 
 public static partial class Fr
 {
-// ---------------------------------------------------------------- teslimat kaydet-sonrası
+    // ---------------------------------------------------------------- teslimat kaydet-sonrası
     /// <summary>Teslimat kalemlerinin fiyat, iskonto, KDV ve iade düşümü hesabı; teslimat toplamları yazılır.
     /// Şoför girişinde fiyat ve iskonto ürün/müşteri kaydından alınır.</summary>
     public static void TeslimatHesapla(Veri.Uygulama app, long id)
@@ -101,11 +101,11 @@ public static partial class Fr
     public static List<Veri.Kayit> YuklemeListesi(Veri.Uygulama app, long rotaId, string tarih)
     {
         var ids = app.Db.KolonTam("SELECT `id` FROM `musteri` WHERE `rota_id` = ? AND COALESCE(`durum`,'aktif') <> 'pasif'", rotaId);
-        var T = new SortedDictionary<long, long>();
+        var adetler = new SortedDictionary<long, long>();
         foreach (var g in GununSiparisleri(app, tarih, ids).Values)
-            foreach (var (x, a) in g.Adet) T[x] = T.GetValueOrDefault(x) + a;
+            foreach (var (x, a) in g.Adet) adetler[x] = adetler.GetValueOrDefault(x) + a;
         var tampon = app.SektorAyarOndalik("yukleme_ek_yuzde", 3m);
-        return T.Where(kv => kv.Value > 0)
+        return adetler.Where(kv => kv.Value > 0)
             .Select(kv => new Veri.Kayit
             {
                 ["urun_id"] = kv.Key,
@@ -182,7 +182,7 @@ public static partial class Fr
             fark += Math.Abs(f);
             // The difference value uses the wholesale price of the absolute difference, so surplus
             // and shortage both add up.
-            tutar += Math.Abs(f) * (decimal)UrunFiyat(app, urunId);
+            tutar += Math.Abs(f) * UrunFiyat(app, urunId);
             var kopya = k.Kopya();
             kopya["teslim_toplam"] = te;
             kopya["iade_toplanan"] = iade.GetValueOrDefault(urunId);
@@ -192,16 +192,16 @@ public static partial class Fr
         }
         // Yükleme listesinde olmayan, teslim edilmiş ürünler de farka eklenir.
         foreach (var (urunId, te) in teslim)
-            if (!hesaplanan.Contains(urunId) && te > 0) { fark += te; tutar += te * (decimal)UrunFiyat(app, urunId); }
+            if (!hesaplanan.Contains(urunId) && te > 0) { fark += te; tutar += te * UrunFiyat(app, urunId); }
         Veri.Kayit? rota = null;
         if (!Cevir.Bos(sefer["rota_id"])) rota = app.Db.Satir("SELECT `kasa_farki_toleransi` FROM `rota` WHERE `id` = ?", sefer.Tam("rota_id"));
         // The route tolerance wins; the global default applies only when it is empty.
         var tolerans = rota is not null && !Cevir.NullVeyaBos(rota["kasa_farki_toleransi"])
             ? Cevir.Ondalik(rota["kasa_farki_toleransi"]) : app.SektorAyarOndalik("kasa_toleransi", 50m);
-        var ha = sefer["teslim_edilen_nakit"];
+        var teslimEdilen = sefer["teslim_edilen_nakit"];
         // Cash difference = cash handed over − cash collections. With nothing handed over, a
         // closed trip counts all expected cash as short.
-        var kasa = !Cevir.NullVeyaBos(ha) ? Yuvarla(Cevir.Ondalik(ha) - beklenenNakit, 2)
+        var kasa = !Cevir.NullVeyaBos(teslimEdilen) ? Yuvarla(Cevir.Ondalik(teslimEdilen) - beklenenNakit, 2)
                  : donusKesin ? Yuvarla(-beklenenNakit, 2) : 0m;
         // Approval is needed only on closed trips, when either the cash difference or the stock
         // value exceeds the tolerance. The 0.001 margin stops an exact-tolerance value from
@@ -609,19 +609,19 @@ public static partial class Fr
         Yuvarla(app.Db.DegerOndalik("SELECT COALESCE(SUM(`miktar`),0) FROM `lot_tuketim` WHERE `hammadde_id` = ? AND `tarih` >= ?",
             hid, Tr.TarihEkle(Tr.Bugun(), -14, "day")) / 14m, 3);
 
-/// <summary>Üretim planı kaydet-öncesi: tamamlanmış (stoğu düşülmüş) plan yalnızca yönetici tarafından
-/// değiştirilebilir.</summary>
-public static Veri.Kayit PlanOnce(Veri.Kayit p, Veri.Kayit? eski, Veri.Uygulama app)
-{
-    if (eski is not null && eski.Metin("durum") == "tamamlandi" && !Yetkili(app))
-        throw new Veri.Hata("Tamamlanmış (stoğu düşülmüş) üretim planı yalnızca yönetici tarafından değiştirilebilir.");
-    return p;
-}
+    /// <summary>Üretim planı kaydet-öncesi: tamamlanmış (stoğu düşülmüş) plan yalnızca yönetici tarafından
+    /// değiştirilebilir.</summary>
+    public static Veri.Kayit PlanOnce(Veri.Kayit p, Veri.Kayit? eski, Veri.Uygulama app)
+    {
+        if (eski is not null && eski.Metin("durum") == "tamamlandi" && !Yetkili(app))
+            throw new Veri.Hata("Tamamlanmış (stoğu düşülmüş) üretim planı yalnızca yönetici tarafından değiştirilebilir.");
+        return p;
+    }
 
     /// <summary>Yukarı yuvarlanmış bölme (bölen 0 ya da negatifse pay aynen).</summary>
     private static long Tavan(long a, long b) => b > 0 ? (a + b - 1) / b : a;
 
-// ---------------------------------------------------------------- üretim planı
+    // ---------------------------------------------------------------- üretim planı
     /// <summary>Üretim planı kalemlerini ve toplamlarını yeniden hesaplar: önerilen/planlanan adet, tepsi, hamur,
     /// gramaj durumu, parti no, un kg ve çuval.</summary>
     public static void PlanYenile(Veri.Uygulama app, long id)
@@ -629,7 +629,7 @@ public static Veri.Kayit PlanOnce(Veri.Kayit p, Veri.Kayit? eski, Veri.Uygulama 
         if (app.Db.Satir("SELECT * FROM `uretim_plani` WHERE `id` = ?", id) is not { } p) return;
         var tarih = Gun(p["uretim_tarihi"]);
         long pl = 0, tp = 0, uA = 0, fA = 0;
-        decimal ha = 0, unKg = 0;
+        decimal hamur = 0, unKg = 0;
         foreach (var k in app.Db.Satirlar("SELECT * FROM `uretim_plani_kalem` WHERE `uretim_plani_id` = ? ORDER BY `id`", id))
         {
             var u = Urun(app, k.Tam("urun_id")) ?? new Veri.Kayit();
@@ -637,36 +637,36 @@ public static Veri.Kayit PlanOnce(Veri.Kayit p, Veri.Kayit? eski, Veri.Uygulama 
             decimal hamurGram = HamurGram(u);
             // Suggested = orders + standing + special + counter − carried over. A negative result,
             // when the carry-over exceeds demand, is clamped to 0.
-            long or = k.Tam("siparis_adet") + k.Tam("sabit_adet") + k.Tam("ozel_adet") + k.Tam("tezgah_tahmin") - k.Tam("devreden");
-            long pa = Math.Max(0L, or);
+            long hamOneri = k.Tam("siparis_adet") + k.Tam("sabit_adet") + k.Tam("ozel_adet") + k.Tam("tezgah_tahmin") - k.Tam("devreden");
+            long onerilen = Math.Max(0L, hamOneri);
             // A null planned amount takes the suggestion. An explicit 0 is kept.
-            long ad = k["planlanan_adet"] is null ? pa : k.Tam("planlanan_adet");
-            decimal no = k.Ondalik("numune_ortalama_gram"), ug = u.Ondalik("gramaj");
+            long ad = k["planlanan_adet"] is null ? onerilen : k.Tam("planlanan_adet");
+            decimal numune = k.Ondalik("numune_ortalama_gram"), ug = u.Ondalik("gramaj");
             // A sample passes at 98% of the nominal weight or more. For 250 g the limit is 245 g,
             // and 244.9 fails. With no sample or no nominal weight it is "olculmedi".
-            var geb = no > 0 && ug > 0 ? (no + 0.000000001m >= ug * 0.98m ? "uygun" : "uygunsuz") : "olculmedi";
-            var a3rec = AktifRecete(app, k.Tam("urun_id"));
+            var gramajDurumu = numune > 0 && ug > 0 ? (numune + 0.000000001m >= ug * 0.98m ? "uygun" : "uygunsuz") : "olculmedi";
+            var rec = AktifRecete(app, k.Tam("urun_id"));
             // Dough uses the dough weight per piece. 120 pieces × 260 g gives 31.2 kg.
-            var un = Yuvarla(ad * hamurGram / 1000m, 2);
+            var hamurKg = Yuvarla(ad * hamurGram / 1000m, 2);
             app.Db.Guncelle("uretim_plani_kalem", new Veri.Kayit
             {
-                ["onerilen_adet"] = pa,
+                ["onerilen_adet"] = onerilen,
                 ["planlanan_adet"] = ad,
                 ["tepsi_sayisi"] = Tavan(ad, kapasite),
-                ["hamur_kg"] = un,
-                ["gramaj_durumu"] = geb,
+                ["hamur_kg"] = hamurKg,
+                ["gramaj_durumu"] = gramajDurumu,
                 ["parti_no"] = PartiNo(tarih, u.MetinVeyaNull("kod") ?? k.Tam("urun_id").ToString(Inv)),
             }, k.Id);
-            pl += ad; tp += Tavan(ad, kapasite); ha += un; uA += k.Tam("uretilen_adet"); fA += k.Tam("fire_adet");
+            pl += ad; tp += Tavan(ad, kapasite); hamur += hamurKg; uA += k.Tam("uretilen_adet"); fA += k.Tam("fire_adet");
             // Flour kg comes through the recipe scale and its reference flour. Products without an
             // active recipe add nothing to the flour total or the sacks.
-            if (a3rec is not null) unKg += ReceteOlcek(a3rec, u, ad) * a3rec.Ondalik("referans_un_kg");
+            if (rec is not null) unKg += ReceteOlcek(rec, u, ad) * rec.Ondalik("referans_un_kg");
         }
         app.Db.Guncelle("uretim_plani", new Veri.Kayit
         {
             ["toplam_planlanan"] = pl,
             ["toplam_tepsi"] = tp,
-            ["toplam_hamur_kg"] = Yuvarla(ha, 2),
+            ["toplam_hamur_kg"] = Yuvarla(hamur, 2),
             ["toplam_uretilen"] = uA,
             ["toplam_fire"] = fA,
             ["toplam_un_kg"] = Yuvarla(unKg, 2),
@@ -838,12 +838,12 @@ public static Veri.Kayit PlanOnce(Veri.Kayit p, Veri.Kayit? eski, Veri.Uygulama 
     /// <summary>Tarihin üretim planı satırları (aktif ürünler, ada göre): talep (sipariş/sabit/özel), tezgah tahmini,
     /// devreden, önerilen ve planlanan adet, tepsi ve hamur. Talebi ve mevcut kalemi olmayan ürün atlanır.
     /// Planlanan: formdaki değer, yoksa mevcut kalemdeki, yoksa önerilen.</summary>
-    public static System.Collections.Generic.OrderedDictionary<long, PlanSatiri> PlanSatirlari(Veri.Uygulama app, string tarih, string? ozelGun,
+    public static OrderedDictionary<long, PlanSatiri> PlanSatirlari(Veri.Uygulama app, string tarih, string? ozelGun,
         IReadOnlyDictionary<long, long>? devreden = null, IReadOnlyDictionary<long, string>? planlanan = null,
         IReadOnlyDictionary<long, Veri.Kayit>? mevcutKalem = null)
     {
         var talep = TalepHesapla(app, tarih);
-        var P = new System.Collections.Generic.OrderedDictionary<long, PlanSatiri>();
+        var satirlar = new OrderedDictionary<long, PlanSatiri>();
         foreach (var u in app.Listele("urun", new Veri.Kosul { ["aktif"] = 1 }, "ad ASC"))
         {
             long x = u.Id;
@@ -870,14 +870,14 @@ public static Veri.Kayit PlanOnce(Veri.Kayit p, Veri.Kayit? eski, Veri.Uygulama 
             // Tray capacity is at least 1, so Tavan always divides. A missing capacity gives one
             // tray per item.
             long kap = Math.Max(1L, u.Tam("tepsi_kapasitesi"));
-            P[x] = new PlanSatiri
+            satirlar[x] = new PlanSatiri
             {
                 UrunId = x, Urun = u, Siparis = tp.Siparis, Sabit = tp.Sabit, Ozel = tp.Ozel,
                 Tezgah = tz, Devreden = dev, Onerilen = onerilen, Planlanan = pl,
                 Tepsi = Tavan(pl, kap), Hamur = Yuvarla(pl * HamurGram(u) / 1000m, 2),
             };
         }
-        return P;
+        return satirlar;
     }
 
     /// <summary>Özel sipariş kaydet-öncesi: tutar yoksa önerilen fiyat; onay için asgari kapora,
@@ -893,10 +893,10 @@ public static Veri.Kayit PlanOnce(Veri.Kayit p, Veri.Kayit? eski, Veri.Uygulama 
         var dr = o.Metin("durum");
         // These are the same statuses as OsAktif minus "onay_bekliyor": the deposit rule applies
         // from approval onward.
-        bool onaylihamur = dr is "onaylandi" or "atolyede" or "hazir";
+        bool onayli = dr is "onaylandi" or "atolyede" or "hazir";
         // The 0.004 margin absorbs rounding in the deposit entry. With a total of 1000 and a 30%
         // minimum, a deposit of 299.997 still passes, but 299.99 does not.
-        if (onaylihamur && kapora + 0.004m < Yuvarla(toplam * minKapora / 100m, 2))
+        if (onayli && kapora + 0.004m < Yuvarla(toplam * minKapora / 100m, 2))
             throw new Veri.Hata("Kapora, sipariş tutarının en az %" + Tr.SayiKisa(minKapora, 4) + "'i (" + Tr.ParaBicim(toplam * minKapora / 100m, "₺") + ") olmadan sipariş onaylanamaz. Alınan kapora: " + Tr.ParaBicim(kapora, "₺") + ".");
         // Delivery is blocked only when more than half a kuruş is still owed and the
         // "kalan_odendi" mark is empty. A zero or overpaid balance needs no mark.
