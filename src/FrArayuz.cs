@@ -351,8 +351,7 @@ public static class FrArayuz
         }).ToList();
         // The row click uses the row index into the same list the rows were built from, so the two
         // lists must keep the same order.
-        var tablo = Ui.Tablo(["Rota", "Şoför", "Durum", "Durak:sag", "Nakit:sag"], rows, null, i => Gezgin.Sayfa("sofor-ekrani", new { sefer = seferler[i].Id }), "Kayıt bulunamadı.");
-        return tablo;
+        return Ui.Tablo(["Rota", "Şoför", "Durum", "Durak:sag", "Nakit:sag"], rows, null, i => Gezgin.Sayfa("sofor-ekrani", new { sefer = seferler[i].Id }), "Kayıt bulunamadı.");
     }
 
     /// <summary>Pano: son 14 günün ürün bazlı bayat iade oranı (iade analizine bağlantı).</summary>
@@ -407,7 +406,7 @@ public static class FrArayuz
             satir.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(80) });
             satir.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star), MinWidth = 60 });
             satir.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            var gunMetni = Ui.Yazi(Fr.GunAd[Fr.GunKodu(tarih)] + " " + Fr.TarihNesne(tarih).ToString("dd.MM", System.Globalization.CultureInfo.InvariantCulture),
+            var gunMetni = Ui.Yazi(Fr.GunAd[Fr.GunKodu(tarih)] + " " + Fr.TarihNesne(tarih).ToString("dd.MM", CultureInfo.InvariantCulture),
                 ikinci: false, boyut: 12.8, kalin: true);
             gunMetni.VerticalAlignment = VerticalAlignment.Center;
             satir.Children.Add(gunMetni);
@@ -420,12 +419,9 @@ public static class FrArayuz
             doluluk.VerticalAlignment = VerticalAlignment.Center;
             Grid.SetColumn(doluluk, 2);
             satir.Children.Add(doluluk);
-            // The loop variable is copied into a local so each row's click handler opens its own
-            // day rather than whichever value the handler reads later.
-            var gun = tarih; // kapanışa alınan gün
             satir.Cursor = Cursors.Hand;
             satir.ToolTip = "Bu günün özel siparişleri";
-            satir.MouseLeftButtonUp += (_, _) => Gezgin.Liste("ozel_siparis", new { teslim_tarihi = gun });
+            satir.MouseLeftButtonUp += (_, _) => Gezgin.Liste("ozel_siparis", new { teslim_tarihi = tarih });
             atolye.Children.Add(satir);
         }
         // Onay bekleyip 3 gün içinde teslim edilecek siparişler.
