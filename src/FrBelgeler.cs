@@ -61,7 +61,7 @@ public static class FrBelgeler
     public static void FirinPanosu(BelgeYazici b, Kayit p, Uygulama app)
     {
         var kalemler = new List<KeyValuePair<long, long>>();
-        var rotalar = new List<IReadOnlyList<string>>();
+        var satirlar = new List<IReadOnlyList<string>>();
         foreach (var k in app.Kalemler("uretim_plani", p.Id))
         {
             // An empty record stands in for a missing product, so a plan line without a product
@@ -73,7 +73,7 @@ public static class FrBelgeler
             kalemler.Add(new KeyValuePair<long, long>(k.Tam("urun_id"), k.Tam("planlanan_adet")));
             var firin = recete != null && !recete["pisirme_sicakligi"].Bos()
                 ? $"{recete.Metin("pisirme_sicakligi")} °C / {recete.Metin("pisirme_dk")} dk" : "—";
-            rotalar.Add(["**" + K(urun.Metin("ad")) + "** " + urun["gramaj"].SayiKisa(4) + " g",
+            satirlar.Add(["**" + K(urun.Metin("ad")) + "** " + urun["gramaj"].SayiKisa(4) + " g",
                          "**" + k.Metin("planlanan_adet") + "**", k.Metin("tepsi_sayisi"),
                          k["hamur_kg"].SayiBicim(1), firin, K(k.Metin("parti_no")), " ", " "]);
         }
@@ -89,7 +89,7 @@ public static class FrBelgeler
         // The last two columns are filled with a single space rather than left empty, so the
         // printed sheet keeps blank cells to be written in by hand.
         b.Tablo(["Ürün", "Adet", "Tepsi", "Hamur kg", "Fırın", "Parti no", "Üretilen", "Fire"],
-                rotalar, [1, 2, 3, 6, 7], null, null, 26);
+                satirlar, [1, 2, 3, 6, 7], null, null, 26);
 
         b.Bolum("Hamur çizelgesi");
         if (ihtiyac.Recete.Count == 0) b.Not("Reçeteli ürün yok.");
