@@ -27,16 +27,12 @@ public static class FrDemo
 
     public static void Yukle(Uygulama app)
     {
-        // These counts are shared as bag sizes in the raw-material table, so several materials
-        // read the same variable.
-        int sabun550 = 50, sabun650 = 25, somur550 = 10, maya = 5, tuz550 = 1, susam = 30, poset = 1000;
-
-        int Yil = Saat.Simdi.Year;
+        int yil = Saat.Simdi.Year;
         app.AyarYaz("firma_adi", "Altınbaşak Ekmek Fırını ve Pastanesi");
         app.AyarYaz("sektor_gida_kayit_no", "TR-16-K-004512");
         // The holiday list holds two dates, one in this year and one in the next, so the current
         // year always has a holiday in range.
-        app.AyarYaz("sektor_tatil_gunleri", Yil.ToString(Inv) + "-10-29," + (Yil + 1).ToString(Inv) + "-01-01");
+        app.AyarYaz("sektor_tatil_gunleri", yil.ToString(Inv) + "-10-29," + (yil + 1).ToString(Inv) + "-01-01");
 
         // KULLANICILAR
         long uUretim = app.KullaniciOlustur("Hüseyin Aydın", "uretim@demo.local", "Demo1234", "uretim");
@@ -67,25 +63,25 @@ public static class FrDemo
         // HAMMADDELER
         Dictionary<string, long> hm = new Dictionary<string, long>();
         foreach ((string ka, string ad, string tur, string birim, decimal? cuval, decimal kritik,
-                  string aleji) in new (string, string, string, string, decimal?, decimal, string)[]
+                  string alerji) in new (string, string, string, string, decimal?, decimal, string)[]
         {
-            ("un550", "Ekmeklik un (Tip 550)", "un", "kg", sabun550, 400m, "gluten"),
-            ("un650", "Böreklik un (Tip 650)", "un", "kg", sabun550, 150m, "gluten"),
-            ("tambugday", "Tam buğday unu", "un", "kg", sabun650, 50m, "gluten"),
+            ("un550", "Ekmeklik un (Tip 550)", "un", "kg", 50, 400m, "gluten"),
+            ("un650", "Böreklik un (Tip 650)", "un", "kg", 50, 150m, "gluten"),
+            ("tambugday", "Tam buğday unu", "un", "kg", 25, 50m, "gluten"),
             ("maya", "Yaş maya", "maya", "kg", 0.5m, 10m, ""),
-            ("tuz", "Tuz", "tuz", "kg", sabun650, 20m, ""),
-            ("seker", "Toz şeker", "seker", "kg", sabun550, 50m, ""),
-            ("margarin", "Margarin", "yag", "kg", somur550, 30m, ""),
-            ("tereyag", "Tereyağı", "sut_urunu", "kg", maya, 10m, "sut"),
-            ("sut", "Süt", "sut_urunu", "lt", tuz550, 40m, "sut"),
+            ("tuz", "Tuz", "tuz", "kg", 25, 20m, ""),
+            ("seker", "Toz şeker", "seker", "kg", 50, 50m, ""),
+            ("margarin", "Margarin", "yag", "kg", 10, 30m, ""),
+            ("tereyag", "Tereyağı", "sut_urunu", "kg", 5, 10m, "sut"),
+            ("sut", "Süt", "sut_urunu", "lt", 1, 40m, "sut"),
             ("yumurta", "Yumurta", "yumurta", "adet", 30, 300m, "yumurta"),
-            ("susam", "Susam", "kuruyemis", "kg", somur550, 25m, "susam"),
-            ("peynir", "Beyaz peynir", "sut_urunu", "kg", maya, 10m, "sut"),
-            ("krema", "Sıvı krema", "sut_urunu", "lt", tuz550, 10m, "sut"),
+            ("susam", "Susam", "kuruyemis", "kg", 10, 25m, "susam"),
+            ("peynir", "Beyaz peynir", "sut_urunu", "kg", 5, 10m, "sut"),
+            ("krema", "Sıvı krema", "sut_urunu", "lt", 1, 10m, "sut"),
             ("cikolata", "Bitter çikolata", "kakao", "kg", 2.5m, 5m, "sut,soya"),
-            ("pekmez", "Üzüm pekmezi", "dolgu", "kg", maya, 5m, ""),
+            ("pekmez", "Üzüm pekmezi", "dolgu", "kg", 5, 5m, ""),
             ("su", "Su (şebeke)", "su", "lt", null, 0m, ""),
-            ("poset", "Ekmek poşeti", "ambalaj", "adet", poset, 2000m, "")
+            ("poset", "Ekmek poşeti", "ambalaj", "adet", 1000, 2000m, "")
         })
         {
             // Water alone gets a non-zero starting cost; every other material starts at 0 and
@@ -94,7 +90,7 @@ public static class FrDemo
             {
                 ["ad"] = ad, ["tur"] = tur, ["birim"] = birim,
                 ["cuval_kg"] = cuval, ["kritik_stok"] = kritik,
-                ["alerjenler"] = aleji.Length > 0 ? aleji : null,
+                ["alerjenler"] = alerji.Length > 0 ? alerji : null,
                 ["ortalama_maliyet"] = ka == "su" ? 0.05m : 0m, ["aktif"] = 1,
                 ["varsayilan_tedarikci"] = tur == "un" ? "Marmara Un Sanayi" :
                                            tur == "sut_urunu" ? "Nilüfer Süt Ürünleri" : "Bursa Gıda Toptan",
@@ -103,7 +99,7 @@ public static class FrDemo
 
         // HAMMADDE PARTİLERİ
         // Aynı hammaddenin farklı tarihte, farklı fiyatla gelmiş partileri de vardır.
-        (string ka, int km, decimal mi, decimal fi, int? skt, string ted, string lot)[] partiler = new (string, int, decimal, decimal, int?, string, string)[]
+        (string ka, int gun, decimal mi, decimal fi, int? skt, string ted, string lot)[] partiler = new (string, int, decimal, decimal, int?, string, string)[]
         {
             ("un550", -40, 2000m, 17.20m, 120, "Marmara Un Sanayi", "MRM-550-2608"),
             ("un550", -12, 2500m, 18.40m, 150, "Marmara Un Sanayi", "MRM-550-2610"),
@@ -128,14 +124,14 @@ public static class FrDemo
         // rejected lot below uses 2490, which the table does not reach.
         for (int i = 0; i < partiler.Length; i++)
         {
-            (string ka, int km, decimal miktar, decimal fiyat, int? skt, string ted, string lot) = partiler[i];
+            (string ka, int gun, decimal miktar, decimal fiyat, int? skt, string ted, string lot) = partiler[i];
             app.Kaydet("hammadde_lot", new Kayit
             {
-                ["tarih"] = G(km), ["tedarikci"] = ted, ["belge_no"] = "İRS-" + (2400 + i).ToString(Inv),
+                ["tarih"] = G(gun), ["tedarikci"] = ted, ["belge_no"] = "İRS-" + (2400 + i).ToString(Inv),
                 ["hammadde_id"] = hm[ka], ["miktar"] = miktar, ["birim_fiyat"] = fiyat,
                 ["kdv_orani"] = ka is "un550" or "un650" or "tambugday" ? 1 : (ka == "poset" ? 20 : 10),
-                ["lot_no"] = lot, ["skt"] = skt is { } ? G(km + skt.Value) : null,
-                ["kabul_uygun"] = 1, ["odeme_vadesi"] = G(km + 45), ["odendi"] = km + 45 < 0 ? 1 : 0
+                ["lot_no"] = lot, ["skt"] = skt is { } ? G(gun + skt.Value) : null,
+                ["kabul_uygun"] = 1, ["odeme_vadesi"] = G(gun + 45), ["odendi"] = gun + 45 < 0 ? 1 : 0
             }, null, null, S);
         }
         // Kabulde reddedilmiş bir parti.
@@ -229,11 +225,11 @@ public static class FrDemo
             { "hastane", "Çekirge" }, { "setbasi", "Setbaşı" }, { "otel", "Altıparmak" }, { "hamitler", "Hamitler" }
         };
         Dictionary<string, long> musteri = new Dictionary<string, long>();
-        Dictionary<long, double> ciro = new Dictionary<long, double>();
+        Dictionary<long, double> iadeOrani = new Dictionary<long, double>();
         OrderedDictionary<long, string> odeme = new OrderedDictionary<long, string>();
         foreach ((string ko, string ad, string tur, string ar, int sira, string iade, int iadeYuz,
                   (string odemeT, int vade, int limit, int iskonto, int eFatura, int eIrsaliye, int acilis,
-                   string durum, string bolge, double ciro) m) in new (string, string, string, string, int, string, int, (string, int, int, int, int, int, int, string, string, double))[]
+                   string durum, string bolge, double iadeOrani) m) in new (string, string, string, string, int, string, int, (string, int, int, int, int, int, int, string, string, double))[]
         {
             ("gorukle", "Görükle Kardeşler Market", "bakkal_market", "NIL", 1, "yuzde_limitli", 10, ("haftalik", 7, 15000, 0, 0, 0, 0, "aktif", "Nilüfer", 0.06)),
             ("kantin", "Uludağ Üniversitesi Merkez Kantin", "kurum", "NIL", 2, "iade_yok", 0, ("aylik", 30, 0, 5, 1, 0, 0, "aktif", "Nilüfer", 0)),
@@ -269,7 +265,7 @@ public static class FrDemo
             }, null, null, S);
             // Expected return ratio and payment type are kept by id for the delivery simulation;
             // odeme keeps customer order for the period payments.
-            musteri[ko] = id; ciro[id] = m.ciro; odeme[id] = m.odemeT;
+            musteri[ko] = id; iadeOrani[id] = m.iadeOrani; odeme[id] = m.odemeT;
         }
 
         // SABİT SİPARİŞLER
@@ -457,16 +453,16 @@ public static class FrDemo
                         // with simit 0 does not produce a delivery line on its own.
                         Dictionary<long, long> kalem = (siparis.GetValueOrDefault(mid)?.Adet ?? new Dictionary<long, long>())
                             .Where(a => a.Value > 0).ToDictionary(a => a.Key, a => a.Value);
-                        Dictionary<long, long> yedekKalem = oncekiTeslim.GetValueOrDefault(mid) ?? new Dictionary<long, long>();
+                        Dictionary<long, long> oncekiKalem = oncekiTeslim.GetValueOrDefault(mid) ?? new Dictionary<long, long>();
                         // A stop with nothing ordered today and nothing left from the last visit
                         // gets no delivery record.
-                        if (kalem.Count == 0 && yedekKalem.Count == 0) continue;
+                        if (kalem.Count == 0 && oncekiKalem.Count == 0) continue;
                         // Closed-shop outcomes are drawn only when something was ordered today, so
                         // a returns-only stop is never marked closed.
                         bool kapaliBulundu = kalem.Count > 0 && Demo.Olasilik(2);
                         bool kismi = !kapaliBulundu && Demo.Olasilik(6);
                         List<Kayit> tk = new List<Kayit>();
-                        foreach (long uid in kalem.Keys.Concat(yedekKalem.Keys).Distinct().ToList())
+                        foreach (long uid in kalem.Keys.Concat(oncekiKalem.Keys).Distinct().ToList())
                         {
                             long alinan = kalem.GetValueOrDefault(uid);
                             // A partial delivery drops 1 to 3 units from each ordered product,
@@ -477,8 +473,8 @@ public static class FrDemo
                             // the customer's return ratio and a random 50–150%: 40 left at ratio
                             // 0.06 with factor 100 gives 2.4, rounded to 2. A ratio of 0, a closed
                             // shop and products in iadesizUrunler never return anything.
-                            if (!kapaliBulundu && yedekKalem.ContainsKey(uid) && ciro[mid] > 0 && !iadesizUrunler.Contains(uid))
-                                iade = (long)Math.Round(yedekKalem[uid] * ciro[mid] * Demo.Sayi(50, 150) / 100.0,
+                            if (!kapaliBulundu && oncekiKalem.ContainsKey(uid) && iadeOrani[mid] > 0 && !iadesizUrunler.Contains(uid))
+                                iade = (long)Math.Round(oncekiKalem[uid] * iadeOrani[mid] * Demo.Sayi(50, 150) / 100.0,
                                     MidpointRounding.AwayFromZero);
                             if (alinan != 0 || teslim != 0 || iade != 0)
                                 tk.Add(new Kayit { ["urun_id"] = uid, ["siparis_adet"] = alinan,
@@ -504,17 +500,17 @@ public static class FrDemo
                         // last real drop.
                         if (!kapaliBulundu)
                             oncekiTeslim[mid] = tk.Where(k => k.Tam("teslim_adet") > 0).ToDictionary(k => k.Tam("urun_id"), k => k.Tam("teslim_adet"));
-                        Kayit tkK = app.Bul("teslimat", tId);
+                        Kayit teslimat = app.Bul("teslimat", tId);
                         // Cash on delivery is taken only from pesin customers that are not
                         // suspended and only when the delivery total is positive.
-                        if (odeme[mid] == "pesin" && tkK.Ondalik("genel_toplam") > 0 && mk.Metin("durum") != "askida")
+                        if (odeme[mid] == "pesin" && teslimat.Ondalik("genel_toplam") > 0 && mk.Metin("durum") != "askida")
                         {
                             // Bazı peşin müşteriler tutarın yalnız bir kısmını öder.
-                            decimal tutar = Demo.Olasilik(15) ? Onluk(tkK.Ondalik("genel_toplam") * 0.8m) : tkK.Ondalik("genel_toplam");
+                            decimal tutar = Demo.Olasilik(15) ? Onluk(teslimat.Ondalik("genel_toplam") * 0.8m) : teslimat.Ondalik("genel_toplam");
                             app.Kaydet("tahsilat", new Kayit
                             {
                                 ["tarih"] = tarih, ["musteri_id"] = mid, ["tutar"] = tutar, ["odeme_sekli"] = "nakit",
-                                ["sefer_id"] = seferId, ["tahsil_eden"] = sofor, ["kayit_zamani"] = tkK["teslim_zamani"]
+                                ["sefer_id"] = seferId, ["tahsil_eden"] = sofor, ["kayit_zamani"] = teslimat["teslim_zamani"]
                             }, null, null, S);
                         }
                         else if (odeme[mid] == "haftalik" && Tr.IsoGun(Fr.TarihNesne(tarih)) == 1 && gunFark < 0)
