@@ -6,8 +6,8 @@ using CY.Arayuz;
 
 namespace FirinRota;
 
-/// Sayı ve karar formları: basit büyük sayı kutusu,
-/// ± adımlı sayı nezarı ve Enter ile aşağı kaydırma.
+/// Sayı girişleri: basit büyük sayı kutusu,
+/// ± adımlı sayı kutusu ve Enter ile aşağı kaydırma.
 public static class FrGirdi
 {
     public static TextBox AdetKutusu(long deger, bool salt = false, double genislik = 64)
@@ -28,7 +28,7 @@ public static class FrGirdi
     public static long Deger(TextBox t) => long.TryParse(t.Text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var v) ? Math.Max(0, v) : 0;
     public static bool Bos(TextBox t) => t.Text.Trim().Length == 0;
 
-    /// − [kutu] + sayı nezareti. Enter'da alta geçilsin diye TextBox'ı da döndürür.
+    /// − [kutu] + adımlı sayı kutusu. Enter'da alta geçilsin diye TextBox'ı da döndürür.
     public static (FrameworkElement Gorunum, TextBox Kutu) Adim(long deger, bool salt = false)
     {
         var kutu = AdetKutusu(deger, salt, 70);
