@@ -97,10 +97,8 @@ public static class FrRaporlar
         }
 
         // Oranı en yüksek olan ilk
-        UIElement MusT = Tablo(birMus, "musteri");
-        ana.Children.Add(Ui.Kart(MusT, "Müşteriye göre"));
-        UIElement urunT = Tablo(birUrun, "urun");
-        ana.Children.Add(Ui.Kart(urunT, "Ürüne göre"));
+        ana.Children.Add(Ui.Kart(Tablo(birMus, "musteri"), "Müşteriye göre"));
+        ana.Children.Add(Ui.Kart(Tablo(birUrun, "urun"), "Ürüne göre"));
         ana.Children.Add(Ui.Ipucu("Oran = dönemde toplanan bayat iade / dönemde teslim edilen adet. Faturadan düşülen kısım müşterinin " +
             "iade politikasına göre (tam / yüzde limitli / iade yok) hesaplanır; limit üstü iade kayda alınır ama ücretlendirilmez. " +
             "İade maliyeti = iade adedi × reçete birim maliyeti. Hedef oran: %" + Tr.SayiKisa(hedef) + "."));
@@ -132,7 +130,7 @@ public static class FrRaporlar
             }
             // The total ratio is computed from the summed counts, not as an average of the row
             // ratios, so large customers weigh more.
-            decimal toRo = toplam.Te != 0 ? (decimal)toplam.Ia / toplam.Te * 100m : 0m;
+            decimal toplamOran = toplam.Te != 0 ? (decimal)toplam.Ia / toplam.Te * 100m : 0m;
             return Ui.GenisTablo(Ui.Tablo(new[] { new TabloSutunu(v == "musteri" ? "Müşteri" : "Ürün", false, "2*"),
                 "Teslim:sag", "Bayat iade:sag", "Oran:sag",
                 "Faturadan düşülen:sag", "Limit üstü (ücretsiz):sag",
@@ -140,7 +138,7 @@ public static class FrRaporlar
                 satirlar, new object[]
                 {
                     Ui.Kalin("Toplam"), Tr.SayiBicim(toplam.Te, 0), Tr.SayiBicim(toplam.Ia, 0),
-                    FrArayuz.Sag("%" + Tr.SayiBicim(toRo, 1), true), Tr.SayiBicim(toplam.Du, 0),
+                    FrArayuz.Sag("%" + Tr.SayiBicim(toplamOran, 1), true), Tr.SayiBicim(toplam.Du, 0),
                     Tr.SayiBicim(toplam.Ia - toplam.Du, 0), Tr.SayiBicim(toplam.Kg, 1), Tr.ParaBicim(toplam.Mal)
                 }),
                 900);
@@ -220,9 +218,9 @@ public static class FrRaporlar
             dizi, new object[] { Ui.Kalin("Toplam"), null!, FrArayuz.Sag(Tr.ParaBicim(toplam), true), Tr.ParaBicim(kovaTo["0-15"]),
             Tr.ParaBicim(kovaTo["16-30"]), Tr.ParaBicim(kovaTo["31-60"]), Tr.ParaBicim(kovaTo["60+"]), Tr.ParaBicim(vadesi), null! },
             i => Gezgin.Ac("musteri", ids[i]));
-        FrameworkElement aBar = Ui.CubukGrafik(rotaTo.Select(x => (x.Key, (double)Fr.Yuvarla(x.Value, 2))), "para");
+        FrameworkElement rotaGrafigi = Ui.CubukGrafik(rotaTo.Select(x => (x.Key, (double)Fr.Yuvarla(x.Value, 2))), "para");
         return Ui.Dikey(16, istat, Ui.Kart(Ui.GenisTablo(tablo, 1000), "Müşteri bakiyeleri"),
-            Ui.Kart(aBar, "Rotaya göre açık alacak"),
+            Ui.Kart(rotaGrafigi, "Rotaya göre açık alacak"),
             Ui.Ipucu("Tahsilatlar en eski borçtan düşülür (FIFO); kalan borç teslim tarihine göre yaşlandırılır. " +
                 "Vadesi geçen = teslim tarihi + müşterinin vade günü aşılmış kalan borç."));
     }
@@ -286,7 +284,7 @@ public static class FrRaporlar
         TabloGorunumu tablo = Ui.Tablo(new[] { new TabloSutunu("Ürün", false, "2*"), "Birim maliyet:sag", "Toptan liste:sag",
             "Ort. net fiyat:sag", "Marj:sag", "Önerilen fiyat:sag", "Net adet:sag", "Net ciro:sag", "Brüt kâr:sag" }, dizi, null,
             i => Gezgin.Ac("urun", ids[i]));
-        return Ui.Dikey(16, FrRaporlar.DonemFiltresi(b, bas, bit), istat, Ui.Kart(Ui.GenisTablo(tablo, 1000), "Ürün kârlılığı"),
+        return Ui.Dikey(16, DonemFiltresi(b, bas, bit), istat, Ui.Kart(Ui.GenisTablo(tablo, 1000), "Ürün kârlılığı"),
             Ui.Ipucu("Birim maliyet reçeteden canlı hesaplanır (hammadde ortalama maliyeti / verim + ambalaj + işçilik-enerji). " +
                 "Hammadde alış fiyatı değişince tüm reçeteler ve ürün maliyetleri kendiliğinden güncellenir. " +
                 "Önerilen fiyat = birim maliyet / (1 − hedef marj)."));
@@ -344,7 +342,7 @@ public static class FrRaporlar
                     ("Miktar / kalan", Tr.SayiBicim(k["miktar"], 2) + " / " + Tr.SayiBicim(k["kalan_miktar"], 2))), "Hammadde lotu"));
 
             // Bir adım ileri: lotu tüketen üretim partileri
-            System.Collections.Generic.List<Kayit> tuketim = app.Db.Satirlar(
+            List<Kayit> tuketim = app.Db.Satirlar(
                 "SELECT * FROM `lot_tuketim` WHERE `hammadde_lot_id` = ? ORDER BY `tarih`", lot);
             var tukTablo = new List<object[]>();
             foreach (Kayit tt in tuketim)
@@ -387,7 +385,7 @@ public static class FrRaporlar
         }
 
         // 2) Bir adım ileri: parti(ler)i teslim alan müşteriler
-        var tesimat = new List<object[]>();
+        var teslimatlar = new List<object[]>();
         if (partiler.Count > 0)
         {
             // One "?" placeholder per batch keeps the values parameterised. The list is never
@@ -399,16 +397,16 @@ public static class FrRaporlar
                 "ORDER BY t.`tarih`, t.`id`", partiler.Cast<object>().ToArray()))
             {
                 Kayit? m = app.Bul("musteri", k.Tam("musteri_id"));
-                tesimat.Add(new object[] { Tr.TarihBicim(k["tarih"]), k.Metin("no"), m?.Metin("unvan") ?? "", Tr.TelefonBicim(m?.Metin("telefon")),
+                teslimatlar.Add(new object[] { Tr.TarihBicim(k["tarih"]), k.Metin("no"), m?.Metin("unvan") ?? "", Tr.TelefonBicim(m?.Metin("telefon")),
                     app.GorunumAdi("urun", k.Tam("urun_id")), k.Metin("parti_no"), Tr.SayiBicim(k["teslim_adet"], 0) });
                 // tids is filled in the same order as the rows, so the row index i opens the
                 // matching delivery.
                 tids.Add(k.Id);
             }
         }
-        yigin.Children.Add(Ui.Kart(tesimat.Count > 0
+        yigin.Children.Add(Ui.Kart(teslimatlar.Count > 0
             ? Ui.GenisTablo(Ui.Tablo(new[] { "Teslim", "Teslim fişi", new TabloSutunu("Müşteri", false, "2*"),
-                "Telefon", "Ürün", "Parti", "Adet:sag" }, tesimat,
+                "Telefon", "Ürün", "Parti", "Adet:sag" }, teslimatlar,
                 null, i => Gezgin.Ac("teslimat", tids[i])), 860)
             : Ui.Bos("Bu partilerden teslimat bulunamadı.", "gelen"), "Bir adım ileri: teslim alan müşteriler (geri çağırma listesi)"));
         return yigin;
