@@ -101,7 +101,7 @@ namespace FirinRota
                ["unvan"] = "Test Rota Bakkal", ["rota_id"] = rota, ["durak_sira"] = 1, ["iade_politikasi"] = "tam_iade", ["durum"] = "aktif",
             });
             // sabit sipariş: her gün 40
-            String teslimTarihi = Gun(3);
+            string teslimTarihi = Gun(3);
             app.Kaydet("sabit_siparis", new Kayit { ["musteri_id"] = musteri, ["baslangic_tarihi"] = Tr.Bugun(), ["aktif"] = 1 }, null,
                new[] { new Kayit { ["urun_id"] = urun, ["pzt"] = 40, ["sal"] = 40, ["car"] = 40, ["per"] = 40, ["cum"] = 40, ["cmt"] = 40, ["paz"] = 40 } });
             // GetValueOrDefault gives null when the customer has no order for that date, which is
@@ -150,21 +150,21 @@ namespace FirinRota
             // Builds a deferred save so each product differs only in the fields under test. Price
             // and active flag are filled in here so that only the weight rules can reject the
             // record.
-            Action ut(Kayit v) => () =>
+            Action UrunKaydet(Kayit v) => () =>
             {
                v["toptan_fiyati"] = 5; v["aktif"] = 1;
                app.Kaydet("urun", v);
             };
             // 205 g is not a multiple of 10 g.
-            app.Dogrula(HataVerir(ut(new Kayit { ["ad"] = "G205", ["kategori"] = "ekmek", ["gramaj"] = 205 }), "gramaj"), "205 g ekmek kabul edilmemeli.");
+            app.Dogrula(HataVerir(UrunKaydet(new Kayit { ["ad"] = "G205", ["kategori"] = "ekmek", ["gramaj"] = 205 }), "gramaj"), "205 g ekmek kabul edilmemeli.");
             // 190 g is below the 200 g minimum, and the rule also applies to the baguette
             // category.
-            app.Dogrula(HataVerir(ut(new Kayit { ["ad"] = "G190", ["kategori"] = "francala_baget", ["gramaj"] = 190 }), "gramaj"), "190 g baget kabul edilmemeli.");
-            app.Dogrula(!HataVerir(ut(new Kayit { ["ad"] = "G210", ["kategori"] = "ekmek", ["gramaj"] = 210 }), ""), "210 g ekmek kabul edilmeli.");
-            app.Dogrula(!HataVerir(ut(new Kayit { ["ad"] = "Kurum 185", ["kategori"] = "ekmek", ["gramaj"] = 185, ["toplu_tuketim"] = 1 }), ""),
+            app.Dogrula(HataVerir(UrunKaydet(new Kayit { ["ad"] = "G190", ["kategori"] = "francala_baget", ["gramaj"] = 190 }), "gramaj"), "190 g baget kabul edilmemeli.");
+            app.Dogrula(!HataVerir(UrunKaydet(new Kayit { ["ad"] = "G210", ["kategori"] = "ekmek", ["gramaj"] = 210 }), ""), "210 g ekmek kabul edilmeli.");
+            app.Dogrula(!HataVerir(UrunKaydet(new Kayit { ["ad"] = "Kurum 185", ["kategori"] = "ekmek", ["gramaj"] = 185, ["toplu_tuketim"] = 1 }), ""),
                "Toplu tüketim ekmeği kuraldan muaf olmalı.");
-            app.Dogrula(!HataVerir(ut(new Kayit { ["ad"] = "Simit 115", ["kategori"] = "simit_pogaca", ["gramaj"] = 115 }), ""), "Simit ekmek kuralına tabi değil.");
-            app.Dogrula(HataVerir(ut(new Kayit { ["ad"] = "Tarife 240", ["kategori"] = "ekmek", ["gramaj"] = 240, ["tarife_gramaji"] = 250 }), "tarife"),
+            app.Dogrula(!HataVerir(UrunKaydet(new Kayit { ["ad"] = "Simit 115", ["kategori"] = "simit_pogaca", ["gramaj"] = 115 }), ""), "Simit ekmek kuralına tabi değil.");
+            app.Dogrula(HataVerir(UrunKaydet(new Kayit { ["ad"] = "Tarife 240", ["kategori"] = "ekmek", ["gramaj"] = 240, ["tarife_gramaji"] = 250 }), "tarife"),
                "Tarife gramajıyla uyuşmayan ürün kabul edilmemeli.");
             // plan: 210 g ekmek (alt sınır 205,8 g), 20'serli tepsiye 10 adet
             long urun = app.Db.DegerTam("SELECT `id` FROM `urun` WHERE `ad` = 'G210'");
@@ -184,13 +184,13 @@ namespace FirinRota
 
          d.Test("Reçete maliyeti, alerjen mirası ve FIFO lot tüketimi (geri alınabilir)", app =>
          {
-            String bugun = Gun(-5);
+            string lotTarihi = Gun(-5);
             long un = app.Kaydet("hammadde", new Kayit { ["ad"] = "Test unu", ["tur"] = "un", ["birim"] = "kg", ["alerjenler"] = "gluten", ["aktif"] = 1 });
             long tuz = app.Kaydet("hammadde", new Kayit { ["ad"] = "Test tuzu", ["tur"] = "tuz", ["birim"] = "kg", ["aktif"] = 1 });
             // iki lot: önce 10 TL/kg (SKT'si yakın), sonra 14 TL/kg
-            long l1 = app.Kaydet("hammadde_lot", new Kayit { ["tarih"] = bugun, ["tedarikci"] = "Test", ["hammadde_id"] = un, ["miktar"] = 100, ["birim_fiyat"] = 10, ["lot_no"] = "T-L1", ["skt"] = Gun(30), ["kabul_uygun"] = 1 });
-            long l2 = app.Kaydet("hammadde_lot", new Kayit { ["tarih"] = bugun, ["tedarikci"] = "Test", ["hammadde_id"] = un, ["miktar"] = 100, ["birim_fiyat"] = 14, ["lot_no"] = "T-L2", ["skt"] = Gun(60), ["kabul_uygun"] = 1 });
-            app.Kaydet("hammadde_lot", new Kayit { ["tarih"] = bugun, ["tedarikci"] = "Test", ["hammadde_id"] = tuz, ["miktar"] = 10, ["birim_fiyat"] = 5, ["lot_no"] = "T-TZ", ["kabul_uygun"] = 1 });
+            long l1 = app.Kaydet("hammadde_lot", new Kayit { ["tarih"] = lotTarihi, ["tedarikci"] = "Test", ["hammadde_id"] = un, ["miktar"] = 100, ["birim_fiyat"] = 10, ["lot_no"] = "T-L1", ["skt"] = Gun(30), ["kabul_uygun"] = 1 });
+            long l2 = app.Kaydet("hammadde_lot", new Kayit { ["tarih"] = lotTarihi, ["tedarikci"] = "Test", ["hammadde_id"] = un, ["miktar"] = 100, ["birim_fiyat"] = 14, ["lot_no"] = "T-L2", ["skt"] = Gun(60), ["kabul_uygun"] = 1 });
+            app.Kaydet("hammadde_lot", new Kayit { ["tarih"] = lotTarihi, ["tedarikci"] = "Test", ["hammadde_id"] = tuz, ["miktar"] = 10, ["birim_fiyat"] = 5, ["lot_no"] = "T-TZ", ["kabul_uygun"] = 1 });
             Kayit hammadde = app.Bul("hammadde", un);
             // The weighted average is (100 × 10 + 100 × 14) / 200 = 12.
             app.Dogrula(Math.Abs(hammadde.Ondalik("ortalama_maliyet") - 12M) < 0.001M && Math.Abs(hammadde.Ondalik("stok_miktari") - 200M) < 0.001M,
@@ -231,7 +231,7 @@ namespace FirinRota
 
          d.Test("Özel sipariş: asgari kapora olmadan onaylanamaz, kalan ödenmeden teslim edilemez; kapasite ve yıldönümü", app =>
          {
-            String teslim = Gun(40);
+            string teslim = Gun(40);
             long oz = app.Kaydet("ozel_siparis", new Kayit
             {
                ["musteri_adi"] = "Test Müşteri", ["telefon"] = "0532 123 45 67", ["teslim_tarihi"] = teslim,
