@@ -12,7 +12,7 @@ using static CY.Arayuz.Ui;
 
 namespace FirinRota;
 
-/// <summary>Ekran 2 — sipariş matrisi. Seçilen rota ve teslim günü için müşteri × ürün adetleri girilir:
+/// <summary>Sipariş matrisi. Seçilen rota ve teslim günü için müşteri × ürün adetleri girilir:
 ///   · sabit siparişe eşit adetler için günlük sipariş tutulmaz
 ///   · sabit siparişten farklı adetler günlük sipariş olarak kaydedilir
 ///   · tüm hücreler 0 ise o gün ürün bırakılmaz.</summary>
@@ -167,7 +167,7 @@ public static class SiparisMatrisiSayfasi
                 // boxes that would become a daily order.
                 kutu.Tag = sabit; // sabit siparişin tutulduğu değer (0 = sabit yok)
                 kutu.ToolTip = m.Metin("unvan") + " — " + u.Metin("ad") + (sabit > 0 ? " (sabit: " + sabit + ")" : string.Empty);
-                kutu.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
+                kutu.HorizontalAlignment = HorizontalAlignment.Right;
                 Renk(kutu);
                 kutu.TextChanged += (_, _) => Renk(kutu);
                 kutularBu.Add(kutu);
@@ -177,7 +177,7 @@ public static class SiparisMatrisiSayfasi
                     onerili.Add((kutu, oneri!.Adet));
                     var onay = Yazi("→ " + oneri.Adet, false, 11);
                     onay.SetResourceReference(TextBlock.ForegroundProperty, "WarnBrush");
-                    onay.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
+                    onay.HorizontalAlignment = HorizontalAlignment.Right;
                     onay.ToolTip = "Son " + oneri.Nokta + " aynı gün: iade %" + Tr.SayiBicim(oneri.Oran, 1);
                     satir.Add(Dikey(2, kutu, onay));
                 }
