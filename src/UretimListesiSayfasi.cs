@@ -25,7 +25,7 @@ public static class UretimListesiSayfasi
         }
 
         // ---- Başlangıç değerleri: verilmediyse açılan plan, o da yoksa yarın ve gece vardiyası ----
-        CY.Veri.Kayit acik = null;
+        Kayit acik = null;
         // An opened plan supplies only defaults. Explicit tarih and vardiya parameters take
         // precedence over it.
         if (Fr.Metin(b.Al("v")) == "uretim_plani") acik = app.Bul("uretim_plani", Fr.Tamsayi(b.Al("id")));
@@ -38,8 +38,8 @@ public static class UretimListesiSayfasi
         if (!Fr.OzelGun.ContainsKey(ozelGun)) ozelGun = "normal";
         // Only the newest plan for the same date and shift is used (id DESC, take 1); older
         // duplicates are ignored when deciding between update and create.
-        CY.Veri.Kayit mevcut = app.Listele("uretim_plani", new Kosul { ["uretim_tarihi"] = tarih, ["vardiya"] = vardiya }, "id DESC", 1, 0).FirstOrDefault();
-        var mevcutKalem = new Dictionary<long, CY.Veri.Kayit>();
+        Kayit mevcut = app.Listele("uretim_plani", new Kosul { ["uretim_tarihi"] = tarih, ["vardiya"] = vardiya }, "id DESC", 1, 0).FirstOrDefault();
+        var mevcutKalem = new Dictionary<long, Kayit>();
         if (mevcut != null)
             foreach (var k in app.Kalemler("uretim_plani", mevcut.Id)) mevcutKalem[k.Tam("urun_id")] = k;
         // Any existing plan whose status is not "taslak" locks the screen: the boxes become
@@ -104,7 +104,7 @@ public static class UretimListesiSayfasi
             // exists.
             if (guncel.Count == 0) { app.Bildir("uyari", "Bu gün için talep yok; plan oluşturulmadı."); return; }
             long id = 0;
-            var ek = new CY.Veri.Kayit { ["sorumlu"] = Fr.KullaniciId(app) };
+            var ek = new Kayit { ["sorumlu"] = Fr.KullaniciId(app) };
             // On failure KayitIslemleri.Dene returns false and nothing is announced or opened. id
             // stays 0 in that case.
             if (!KayitIslemleri.Dene(app, () => id = Fr.PlanKaydet(app, tarih, vardiya, guncel.Values, mevcut, ek))) return;
@@ -114,16 +114,16 @@ public static class UretimListesiSayfasi
         }
 
 
-        var ofset = Ui.Dikey(16,
+        var sayfa = Ui.Dikey(16,
             FrArayuz.Filtre(FrArayuz.Etiket("Üretim (teslim) günü"), tarihK, vardiyaS, ozelS, Ui.Buton("Hesapla", "ikincil", "hesap", Hesapla)));
-        var icerik = new SayfaIcerigi(ofset) { AltBaslik = Tr.TarihUzun(tarih) + " · " + Fr.Vardiya[vardiya] };
+        var icerik = new SayfaIcerigi(sayfa) { AltBaslik = Tr.TarihUzun(tarih) + " · " + Fr.Vardiya[vardiya] };
 
         // ---- Taslak / onaylı plan uyarısı ----
         if (mevcut != null)
         {
             // The id is copied into a local so the button lambda does not hold on to the record.
             var mid = mevcut.Id;
-            ofset.Children.Add(Ui.Uyari($"Bu gün ve vardiya için plan var: {mevcut.Metin("plan_no")} ({app.Goster("uretim_plani", "durum", mevcut["durum"])})." + (kilitli ? " Onaylanmış plan bu ekrandan değiştirilmez; aşağıdaki hesap yalnızca karşılaştırma içindir." : " Kaydedince taslak plan güncellenir."), kilitli ? "uyari" : "bilgi"));
+            sayfa.Children.Add(Ui.Uyari($"Bu gün ve vardiya için plan var: {mevcut.Metin("plan_no")} ({app.Goster("uretim_plani", "durum", mevcut["durum"])})." + (kilitli ? " Onaylanmış plan bu ekrandan değiştirilmez; aşağıdaki hesap yalnızca karşılaştırma içindir." : " Kaydedince taslak plan güncellenir."), kilitli ? "uyari" : "bilgi"));
             icerik.Aksiyonlar.Add(Ui.Buton(mevcut.Metin("plan_no") + " planını aç", "hayalet", "alev", () => Gezgin.Ac("uretim_plani", mid)));
         }
 
@@ -131,7 +131,7 @@ public static class UretimListesiSayfasi
         // empty.
         if (satirlar.Count == 0)
         {
-            ofset.Children.Add(Ui.Kart(Ui.Bos("Bu gün için sipariş, sabit sipariş, özel sipariş ya da tezgah tahmini yok.", "alev")));
+            sayfa.Children.Add(Ui.Kart(Ui.Bos("Bu gün için sipariş, sabit sipariş, özel sipariş ya da tezgah tahmini yok.", "alev")));
             return icerik;
         }
 
@@ -169,7 +169,7 @@ public static class UretimListesiSayfasi
         decimal toplamUn = ihtiyac.Recete.Values.Sum(r => r.UnKg);
 
         // ---- Özet istatistikleri ----
-        ofset.Children.Add(Ui.DengeliIzgara([
+        sayfa.Children.Add(Ui.DengeliIzgara([
             Ui.Istatistik("Planlanan adet", Tr.SayiBicim(tPlan, 0), "alev", "turuncu", "Önerilen: " + Tr.SayiBicim(tOner, 0)),
             Ui.Istatistik("Tepsi", Tr.SayiBicim(tTepsi, 0), "izgara", "mavi"),
             Ui.Istatistik("Hamur", Tr.SayiBicim(tHamur, 1) + " kg", "olcu", "mor"),
@@ -184,7 +184,7 @@ public static class UretimListesiSayfasi
             var kaydet = Ui.Buton(mevcut != null ? "Taslak planı güncelle" : "Planı kaydet", "ana", "kaydet", Kaydet);
             alt = Ui.Yatay(8, hesapla, kaydet);
         }
-        ofset.Children.Add(Ui.Kart(Ui.GenisTablo(Ui.Tablo(
+        sayfa.Children.Add(Ui.Kart(Ui.GenisTablo(Ui.Tablo(
             new TabloSutunu[] { new TabloSutunu("Ürün", genislik: "2*"), "Günlük sip.:sag", "Sabit:sag", "Özel:sag", "Tezgah:sag", new TabloSutunu("Devreden", duzenlenebilir: true, genislik: "90"), "Önerilen:sag", new TabloSutunu("Planlanan", duzenlenebilir: true, genislik: "96"), "Tepsi:sag", "Hamur kg:sag" },
             urunSatirlari,
             new object[] { Ui.Kalin("Toplam"), tSip.ToString(Inv), tSabit.ToString(Inv), tOzel.ToString(Inv), tTez.ToString(Inv), tDev.ToString(Inv), FrArayuz.Sag(tOner.ToString(Inv), true), FrArayuz.Sag(tPlan.ToString(Inv), true), tTepsi.ToString(Inv), Tr.SayiBicim(tHamur, 1) }),
@@ -193,7 +193,7 @@ public static class UretimListesiSayfasi
         // ---- Hammadde ihtiyacı + stok yeterliliği (reçeteli ürünler) ----
         var hmSatirlari = new List<object[]>();
         int eksikSayi = 0;
-        foreach (var (hid, yetMiKg) in ihtiyac.Hammadde)
+        foreach (var (hid, gereken) in ihtiyac.Hammadde)
         {
             var hh = app.Bul("hammadde", hid);
             // Materials that cannot be found are silently left out of the table and the shortage
@@ -201,19 +201,19 @@ public static class UretimListesiSayfasi
             if (hh == null) continue;
             // Water rows show the need only; they never count as short and are left out of
             // eksikSayi.
-            if (hh.Metin("tur") == "su") { hmSatirlari.Add([hh.Metin("ad"), Tr.SayiBicim(yetMiKg, 2) + " " + hh.Metin("birim"), "—", Ui.Rozet("şebeke", "mavi", true), "—"]); continue; }
+            if (hh.Metin("tur") == "su") { hmSatirlari.Add([hh.Metin("ad"), Tr.SayiBicim(gereken, 2) + " " + hh.Metin("birim"), "—", Ui.Rozet("şebeke", "mavi", true), "—"]); continue; }
             decimal stok = hh.Ondalik("stok_miktari");
             // Stock counts as enough when it falls short of the need by no more than 0.0005. For
             // example, a stock of 1.9996 kg against a need of 2.0000 kg shows "yeterli".
-            bool yeter = stok + 5 / 10000m >= yetMiKg; // 0,0005 yuvarlama toleransı
+            bool yeter = stok + 0.0005m >= gereken; // 0,0005 yuvarlama toleransı
             eksikSayi += yeter ? 0 : 1;
             // When yeter_gun is under 3 it is shown in the danger colour, and a null value shows
             // "—".
             object gunGosterim = hh["yeter_gun"] != null
                 ? (hh.Ondalik("yeter_gun") < 3 ? FrArayuz.Renkli(Tr.SayiBicim(hh["yeter_gun"], 1) + " gün", "DangerBrush") : Tr.SayiBicim(hh["yeter_gun"], 1) + " gün")
                 : "—";
-            hmSatirlari.Add([hh.Metin("ad"), Tr.SayiBicim(yetMiKg, 2) + " " + hh.Metin("birim"), Tr.SayiBicim(stok, 2),
-                yeter ? Ui.Rozet("yeterli", "yesil", true) : Ui.Rozet("eksik " + Tr.SayiBicim(yetMiKg - stok, 2), "kirmizi", true), gunGosterim]);
+            hmSatirlari.Add([hh.Metin("ad"), Tr.SayiBicim(gereken, 2) + " " + hh.Metin("birim"), Tr.SayiBicim(stok, 2),
+                yeter ? Ui.Rozet("yeterli", "yesil", true) : Ui.Rozet("eksik " + Tr.SayiBicim(gereken - stok, 2), "kirmizi", true), gunGosterim]);
         }
         var hmPanel = Ui.Dikey(10);
         if (eksikSayi > 0) hmPanel.Children.Add(Ui.Uyari($"{eksikSayi} hammadde bu plan için yetersiz; alış girin ya da planı azaltın.", "hata"));
@@ -221,22 +221,22 @@ public static class UretimListesiSayfasi
             new TabloSutunu[] { new TabloSutunu("Hammadde", genislik: "2*"), "İhtiyaç:sag", "Stok:sag", "Durum", "Kaç gün yeter:sag" },
             hmSatirlari, bos: "Reçeteli ürün yok."));
         if (ihtiyac.Recetesiz.Count > 0) hmPanel.Children.Add(Ui.Ipucu("Reçetesi olmayan ürünler (hammadde hesabına girmedi): " + string.Join(", ", ihtiyac.Recetesiz)));
-        ofset.Children.Add(Ui.Kart(hmPanel, "Hammadde ihtiyacı ve stok yeterliliği"));
+        sayfa.Children.Add(Ui.Kart(hmPanel, "Hammadde ihtiyacı ve stok yeterliliği"));
 
         // ---- Hamur / karıcı çizelgesi ----
         var karicilar = ihtiyac.Recete.Values.Select(r => new object[] {
             r.Ad, string.Join(", ", r.Urunler), Tr.SayiBicim(r.UnKg, 1) + " kg", Tr.SayiBicim(r.Kapasite, 0) + " kg",
-            FrArayuz.Sag(r.Parti.ToString(Inv), true), Tr.SayiBicim(r.UnKg / (decimal)Math.Max(1, r.Parti), 1) + " kg"
+            FrArayuz.Sag(r.Parti.ToString(Inv), true), Tr.SayiBicim(r.UnKg / Math.Max(1, r.Parti), 1) + " kg"
         }).ToList();
-        UIElement kK2 = null;
+        UIElement yazdir = null;
         // The print button is offered only for a plan that is already saved, since printing needs
         // its id.
-        if (mevcut != null) { var mid = mevcut.Id; kK2 = Ui.Buton("Fırın panosunu yazdır", "hayalet", "yazdir", () => Gezgin.Yazdir("uretim_plani", mid, "firin-panosu")); }
-        ofset.Children.Add(Ui.Kart(Ui.Tablo(
+        if (mevcut != null) { var mid = mevcut.Id; yazdir = Ui.Buton("Fırın panosunu yazdır", "hayalet", "yazdir", () => Gezgin.Yazdir("uretim_plani", mid, "firin-panosu")); }
+        sayfa.Children.Add(Ui.Kart(Ui.Tablo(
             new TabloSutunu[] { "Reçete", new TabloSutunu("Ürünler", genislik: "2*"), "Toplam un:sag", "Karıcı kapasitesi:sag", "Parti:sag", "Parti başı un:sag" },
-            karicilar, bos: "Reçete yok.", akis: true), "Hamur çizelgesi (karıcı partileri)", kK2));
+            karicilar, bos: "Reçete yok.", akis: true), "Hamur çizelgesi (karıcı partileri)", yazdir));
 
-        ofset.Children.Add(Ui.Ipucu("Önerilen = günlük sipariş + sabit sipariş (o gün günlük sipariş girmeyen müşteriler) + özel sipariş + tezgah tahmini − devreden. Tezgah tahmini = ürün kartındaki tezgah günlük adedi × özel gün katsayısı (Ayarlar). Tepsi = tavan(planlanan / tepsi kapasitesi); hamur = planlanan × hamur gramajı (gramaj / (1 − pişme kaybı)); hammadde = reçete × (hamur kg / reçete hamur verimi). Karıcı partisi = tavan(un / karıcı kapasitesi)."));
+        sayfa.Children.Add(Ui.Ipucu("Önerilen = günlük sipariş + sabit sipariş (o gün günlük sipariş girmeyen müşteriler) + özel sipariş + tezgah tahmini − devreden. Tezgah tahmini = ürün kartındaki tezgah günlük adedi × özel gün katsayısı (Ayarlar). Tepsi = tavan(planlanan / tepsi kapasitesi); hamur = planlanan × hamur gramajı (gramaj / (1 − pişme kaybı)); hammadde = reçete × (hamur kg / reçete hamur verimi). Karıcı partisi = tavan(un / karıcı kapasitesi)."));
         return icerik;
     }
 }
