@@ -304,10 +304,10 @@ public static class SoforEkraniSayfasi
             var teslimX = eskiKalem.TryGetValue(uid, out var ek) ? ek.Tam("teslim_adet") : hedef;
             // ek is null when the product has no saved line, so returns start at 0.
             var iadeX = ek?.Tam("iade_adet") ?? 0;
-            var (kg, kutu) = FrGirdi.Adim(teslimX, !teslimYazar);
-            var (ig, ikutu) = FrGirdi.Adim(iadeX, !teslimYazar); // dünkü bayat iade (şoför sayar)
+            var (teslimAdim, kutu) = FrGirdi.Adim(teslimX, !teslimYazar);
+            var (iadeAdim, ikutu) = FrGirdi.Adim(iadeX, !teslimYazar); // dünkü bayat iade (şoför sayar)
             girdiler.Add((uid, hedef, kutu, ikutu));
-            satirlar.Add([Ui.IkiSatir(u.Metin("ad"), "sipariş " + hedef + (dunIade.TryGetValue(uid, out var dun) ? " · dün " + dun : string.Empty) + (u.Bool("iade_kabul") ? string.Empty : " · iade alınmaz")), kg, ig]);
+            satirlar.Add([Ui.IkiSatir(u.Metin("ad"), "sipariş " + hedef + (dunIade.TryGetValue(uid, out var dun) ? " · dün " + dun : string.Empty) + (u.Bool("iade_kabul") ? string.Empty : " · iade alınmaz")), teslimAdim, iadeAdim]);
         }
 
         var bakiye = Fr.MusteriBakiye(app, mid);
