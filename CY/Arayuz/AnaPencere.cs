@@ -99,7 +99,7 @@ internal sealed class AnaPencere : Window
         if (k is not null)
         {
             kullanici.Children.Add(Ui.Yazi(k.AdSoyad, kalin: true, sar: true));
-            var rol = _app.Sema.Roller.GetValueOrDefault(k.Rol)?.Etiket is { Length: > 0 } re ? re : k.Rol;
+            var rol = _app.Sema.Roller.GetValueOrDefault(k.Rol)?.Etiket is { Length: > 0 } e ? e : k.Rol;
             kullanici.Children.Add(Ui.Yazi(rol + " · " + k.Eposta, ikinci: true, boyut: 11.5, sar: true));
         }
         var cikis = Ui.Buton("Çıkış", "ikincil", "cikis", CikisYap);

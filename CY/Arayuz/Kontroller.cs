@@ -313,8 +313,8 @@ public class TabloGorunumu : Border
         _akisModu = akis;
         HepsiniAyir();
         // Yalnız piksel genişlikli sütunlar dar alana sığmazsa tablo yatay kaydırılır.
-        var pikseller = _sutunlar.Select(s => Genislik(s)).ToList();
-        Child = akis ? AkisKur() : pikseller.All(g => g.IsAbsolute) ? Ui.GenisTablo(IzgaraKur(), pikseller.Sum(g => g.Value)) : IzgaraKur();
+        var genislikler = _sutunlar.Select(s => Genislik(s)).ToList();
+        Child = akis ? AkisKur() : genislikler.All(g => g.IsAbsolute) ? Ui.GenisTablo(IzgaraKur(), genislikler.Sum(g => g.Value)) : IzgaraKur();
     }
 
     // ---- ızgara düzeni

@@ -81,10 +81,10 @@ public static class Tema
         stil.Setters.Add(new Setter(Control.VerticalContentAlignmentProperty, VerticalAlignment.Center));
         stil.Setters.Add(new Setter(FrameworkElement.CursorProperty, Cursors.Hand));
         stil.Setters.Add(new Setter(FrameworkElement.FocusVisualStyleProperty, null));
-        var uzerinde_ = new Trigger { Property = UIElement.IsMouseOverProperty, Value = true };
-        uzerinde_.Setters.Add(new Setter(Control.BackgroundProperty, uzerinde));
-        uzerinde_.Setters.Add(new Setter(Control.BorderBrushProperty, uzerinde));
-        stil.Triggers.Add(uzerinde_);
+        var uzerindeTetik = new Trigger { Property = UIElement.IsMouseOverProperty, Value = true };
+        uzerindeTetik.Setters.Add(new Setter(Control.BackgroundProperty, uzerinde));
+        uzerindeTetik.Setters.Add(new Setter(Control.BorderBrushProperty, uzerinde));
+        stil.Triggers.Add(uzerindeTetik);
         var basili = new Trigger { Property = System.Windows.Controls.Primitives.ButtonBase.IsPressedProperty, Value = true };
         basili.Setters.Add(new Setter(UIElement.OpacityProperty, 0.85));
         stil.Triggers.Add(basili);
@@ -109,9 +109,9 @@ public static class Tema
         stil.Setters.Add(new Setter(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Left));
         stil.Setters.Add(new Setter(FrameworkElement.CursorProperty, Cursors.Hand));
         stil.Setters.Add(new Setter(FrameworkElement.FocusVisualStyleProperty, null));
-        var uzerinde_ = new Trigger { Property = UIElement.IsMouseOverProperty, Value = true };
-        uzerinde_.Setters.Add(new Setter(Control.ForegroundProperty, uzerinde));
-        stil.Triggers.Add(uzerinde_);
+        var uzerindeTetik = new Trigger { Property = UIElement.IsMouseOverProperty, Value = true };
+        uzerindeTetik.Setters.Add(new Setter(Control.ForegroundProperty, uzerinde));
+        stil.Triggers.Add(uzerindeTetik);
         return stil;
     }
 

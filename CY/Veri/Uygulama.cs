@@ -124,10 +124,10 @@ public class Uygulama : IDisposable
             var alan = Db.Ad(b[0]);
             var op = b.Length > 1 ? b[1].Trim() : "=";
             if (op is not ("=" or "!=" or ">" or "<" or ">=" or "<=")) throw new Hata("Geçersiz süzgeç işleci: " + op);
-            var deger = Belirteç(ham);
+            var deger = Belirtec(ham);
             if (deger is System.Collections.IEnumerable liste and not string)
             {
-                var ogeler = liste.Cast<object?>().Select(Belirteç).ToList();
+                var ogeler = liste.Cast<object?>().Select(Belirtec).ToList();
                 if (ogeler.Count == 0) { parca.Add(op == "!=" ? "1 = 1" : "1 = 0"); continue; }
                 parca.Add(alan + (op == "!=" ? " NOT IN (" : " IN (") + string.Join(", ", ogeler.Select(_ => "?")) + ")");
                 p.AddRange(ogeler);
@@ -139,7 +139,7 @@ public class Uygulama : IDisposable
     }
 
     /// <summary>":kullanici", ":bugun", ":±Ngun" belirteçlerini çözer.</summary>
-    private object? Belirteç(object? d)
+    private object? Belirtec(object? d)
     {
         if (d is not string s || !s.StartsWith(':')) return d;
         if (s == ":kullanici") return Kimlik.Kullanici?.Id;
@@ -239,10 +239,10 @@ public class Uygulama : IDisposable
 
             if (kl != null && t.Kalem != null && t.Bag != null)
             {
-                var kt = Sema.Tablo(t.Kalem);
+                var kTanim = Sema.Tablo(t.Kalem);
                 foreach (var kalem in kl)
                 {
-                    var ks = Sutunlar(kt, kalem);
+                    var ks = Sutunlar(kTanim, kalem);
                     ks[t.Bag] = sonuc;
                     if (kalem.Tam("id") is var kid && kid != 0) Db.Guncelle(t.Kalem, ks, kid);
                     else { ks["olusturma"] = Tr.Simdi(); Db.Ekle(t.Kalem, ks); }
